@@ -1,0 +1,25 @@
+using Android.Content.PM;
+
+using Xamarin.Forms;
+//CALib
+using DeviceInterFace = CALib.DeviceInterFace;
+
+using Android.App;
+
+namespace ClockIn.Droid
+{
+
+    public class DeviceInfo : DeviceInterFace
+    {
+
+        /// <summary>
+        /// Returns the manifest versionName. Forms.Init must have run so that Forms.Context is set.
+        /// </summary>
+        public string GetAppVersion() {
+            Android.Content.Context Context = Forms.Context;
+            PackageInfo info;
+            info = Context.PackageManager.GetPackageInfo(Context.PackageName, 0);
+            return info.VersionName;
+        }
+    }
+}
