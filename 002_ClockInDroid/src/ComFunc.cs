@@ -3,9 +3,11 @@ using System.IO;
 
 using Xamarin.Forms;
 //CALib
-using ComFuncInterFace = CALib.ComFuncInterFace;
+using ComFuncInterFace = ClockIn.ComFuncInterFace;
 
 using Android.Graphics;
+
+[assembly: Dependency(typeof(ClockIn.Droid.ComFunc))]
 
 namespace ClockIn.Droid
 {

@@ -2,9 +2,11 @@ using Android.Content.PM;
 
 using Xamarin.Forms;
 //CALib
-using DeviceInterFace = CALib.DeviceInterFace;
+using DeviceInterFace = ClockIn.DeviceInterFace;
 
 using Android.App;
+
+[assembly: Dependency(typeof(ClockIn.Droid.DeviceInfo))]
 
 namespace ClockIn.Droid
 {

@@ -7,8 +7,10 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 //CALib
-using wbsLoginItem = CALib.wbsLoginItem;
-using FuncInterface = CALib.FuncInterface;
+using wbsLoginItem = ClockIn.wbsLoginItem;
+using FuncInterface = ClockIn.FuncInterface;
+
+[assembly: Xamarin.Forms.Dependency(typeof(ClockIn.Droid.GetWebServiceData))]
 
 namespace ClockIn.Droid
 {

@@ -24,6 +24,7 @@ namespace ClockIn.Droid
     /// on rotation, and the Forms app and static currentActivity stay in place.
     /// </summary>
     [Activity(Label = "MainActivity"
+        , MainLauncher = true
         , Icon = "@drawable/icon"
         , Theme = "@style/MyTheme"
         , ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize)]

@@ -9,6 +9,17 @@ namespace ClockIn.Droid
 		{
 			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 		}
+        
+        /// <summary>Style resources.</summary>
+        public partial class Style {
+            
+            static Style() {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+            
+            private Style() {
+            }
+        }
 	}
 }
 #pragma warning restore 1591
