@@ -32,6 +32,7 @@ namespace ClockIn
         protected override async void OnAppearing()
         {
             base.OnAppearing();
+            await CheckLogin();
 
             string sClassName = String.Empty;
             string tbD1 = Reason.sTbD1;

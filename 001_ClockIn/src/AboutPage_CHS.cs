@@ -1,6 +1,6 @@
 namespace ClockIn
 {
-    using ClockIn.Resx;
+    using global::ClockIn.Resx;
     using Xamarin.Essentials;
     using Xamarin.Forms;
 

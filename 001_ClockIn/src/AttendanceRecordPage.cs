@@ -1,7 +1,7 @@
 namespace ClockIn
 {
     using Acr.UserDialogs;
-    using ClockIn.Resx;
+    using global::ClockIn.Resx;
     using Newtonsoft.Json;
     using Xamarin.Essentials;
     using Xamarin.Forms;

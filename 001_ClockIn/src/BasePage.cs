@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
+using Acr.UserDialogs;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using ClockIn.Resx;
@@ -44,6 +45,7 @@ namespace ClockIn
         public static List<HrmPunchTime>      ohrmClockRec;
         public static List<AccessoryDetail>   oAccessoryDetail;
         public static string                  sAccessoryDetail;
+        public Int64                          lInternalId = -1;
 
         public BasePage()
         {
@@ -440,7 +442,7 @@ namespace ClockIn
                                         XmlSerializer oReader = new XmlSerializer(typeof(List<GetPlace>));
                                         oGetPlace = (List<GetPlace>)oReader.Deserialize(stringReader);
 
-                                        Dictionary<int, string> dicGetPlaceInfo = new Dictionary<int, string>();
+                                        Dictionary<int, string> dicGetPlaceInfo = dicSpot = new Dictionary<int, string>();
                                         int index = 0;
                                         foreach (var item in oGetPlace)
                                         {
@@ -652,6 +654,455 @@ namespace ClockIn
             {
                 ohrmClockRec = null;
                 oAccessoryDetail = null;
+            }
+        }
+
+        /// <summary>
+        /// Shows today's punches in listView. It reloads them when none are cached or the cached
+        /// day is not today. Otherwise it rebinds the cached groups without any network call.
+        /// </summary>
+        public async Task ShowTodayList(ListView listView, int iFetchCount, int iStep)
+        {
+            if (ohrmClockRec == null || (sClockDate != DateTime.Now.Date.ToString("yyyyMMdd")))
+                await GetlistViewData(listView, iFetchCount, iStep);
+            else
+            {
+                if (oGrouped.Count > 0)
+                {
+                    listView.IsRefreshing = true;
+                    listView.ItemsSource = oGrouped;
+                    listView.IsRefreshing = false;
+                }
+
+            }
+        }
+
+        /// <summary>
+        /// Answers the reply of a punch made on the page showing listView. sAddr, sLatitude and
+        /// sLongitude describe the punch for the reason pages when it is held. True when the punch
+        /// was recorded; its id is then in lInternalId.
+        /// </summary>
+        public async Task<bool> PunchReply(object result, string sAddr, string sLatitude, string sLongitude, ListView listView, int iFetchCount, int iStep)
+        {
+            // A string result means the call itself failed. A socket error text is shown as a
+            // system error, and anything else is shown as a generic punch failure.
+            if (result is string)
+            {
+                if (((string)result).Contains("System.Net.Sockets"))
+                    await DisplayAlert(AppResources.Warning, AppResources.SystemError, "OK");
+                else
+                    await DisplayAlert(AppResources.Warning, AppResources.CannotClock, "OK");//簽到失敗,請確認email或設定是否正確
+                return false;
+            }
+
+            Object[] qo = (Object[])result;
+            // The reply's length decides its meaning: 1 is a server error message, 4 is an
+            // abnormal record that needs a reason, and any other length is a success of the
+            // form (id, yyyyMMdd date, time).
+            if (qo.Length == 1)
+            {
+                await DisplayAlert(AppResources.Warning, qo[0].ToString(), "OK");//顯示簽到錯誤訊息
+                return false;
+            }
+            else if (qo.Length == 4)//記錄有誤，請教異常原因或填入特殊事件
+            {
+                Reason.sTbD1 = qo[1].ToString();
+                Reason.sTbD2 = qo[2].ToString();
+                Reason.sAddr = sAddr;
+                Reason.sLatitude = sLatitude;
+                Reason.sLongitude = sLongitude;
+
+                var AbRes = new AbnormalReasonPage();
+                // The loading overlay is hidden before navigating so that it does not cover
+                // the reason page.
+                UserDialogs.Instance.HideLoading();//等待訊息顯示框隱藏
+                await Navigation.PushAsync(AbRes);
+                return false;
+            }
+            else
+            {
+                object sInternalId = qo[0];
+                object sClockDate = qo[1];
+                object sClockTime = qo[2];
+                // The date yyyyMMdd becomes yyyy-MM-dd, for example 20240105 becomes
+                // "2024-01-05". The time is left-padded to six digits because leading zeros
+                // may be dropped, so 93005 becomes "093005" and then "09:30:05".
+                string sDateTime = (sClockDate).ToString().Substring(0, 4) + "-" + (sClockDate).ToString().Substring(4, 2) + "-" + (sClockDate).ToString().Substring(6, 2);
+                sDateTime = sDateTime + "  " + (sClockTime).ToString().PadLeft(6, '0').Substring(0, 2) + ":" + (sClockTime).ToString().PadLeft(6, '0').Substring(2, 2) + ":" + (sClockTime).ToString().PadLeft(6, '0').Substring(4, 2);
+
+                lInternalId = Convert.ToInt64(sInternalId);
+                // The history list is reloaded before the success alert, so the new record is
+                // already visible when the alert closes.
+                await GetlistViewData(listView, iFetchCount, iStep);
+                await DisplayAlert(AppResources.ClockInSuccess, sDateTime, "OK");//打卡成功
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Builds a punch page from the profile data and returns its new list of today's punches.
+        /// oPsnInfo must have at least one entry, and its ClassDate must have at least eight digits
+        /// in the form yyyyMMdd. vMiddle goes between the buttons and the list, in a row of
+        /// middleHeight.
+        /// </summary>
+        public ListView PunchLayout(string sUrl, Button btnClockInOn, Button btnClockInOff, View vMiddle, GridLength middleHeight)
+        {
+            var dot = new Label { Text = "", FontSize = 1 };
+            var logoLayout = new StackLayout
+            {
+                Padding = new Thickness(0, 0, 0, Device.OnPlatform(1, -1, -1)),
+                Orientation = StackOrientation.Horizontal,
+                Children = {
+                    dot,
+                },
+                BackgroundColor = Color.FromHex("#7B7B7B"),
+            };
+
+            var image = new Image { Source = ImageSource.FromFile("NoPersonImg.png"), WidthRequest = 80, HeightRequest = 80 };
+
+            // The photo is loaded from the server's upload folder only when a picture name is
+            // known. Otherwise the default image stays.
+            if (sPerPic != string.Empty)
+            {
+                image.Source = ImageSource.FromUri(new Uri(sUrl + "/Upload/comGroupPerson/" + sPerPic));
+            }
+
+            var labelDepartment = new Label { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), VerticalTextAlignment = TextAlignment.Start, TextColor = Color.Black, Text = AppResources.Department, LineBreakMode = LineBreakMode.WordWrap };
+            var labelName = new Label { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), VerticalTextAlignment = TextAlignment.Start, TextColor = Color.Black, Text = AppResources.Name, LineBreakMode = LineBreakMode.WordWrap };
+            var labelAttr = new Label { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), VerticalTextAlignment = TextAlignment.Start, TextColor = Color.Black, Text = AppResources.ID, LineBreakMode = LineBreakMode.WordWrap };
+            var labelDate = new Label { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), VerticalTextAlignment = TextAlignment.Start, TextColor = Color.Black, Text = AppResources.Date, LineBreakMode = LineBreakMode.WordWrap };
+            var labelShift = new Label { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), VerticalTextAlignment = TextAlignment.Start, TextColor = Color.Black, Text = AppResources.Shift, LineBreakMode = LineBreakMode.WordWrap };
+            var labelType = new Label { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), VerticalTextAlignment = TextAlignment.Start, TextColor = Color.Black, Text = AppResources.WorkType, LineBreakMode = LineBreakMode.WordWrap };
+
+            labelAttr.Text += oPsnInfo[0].PersonId.ToString();
+            labelName.Text += oPsnInfo[0].PersonName.ToString();
+            labelShift.Text += oPsnInfo[0].ClassTypeName.ToString();
+            labelType.Text += oPsnInfo[0].WorkAttr.ToString();
+            labelDate.Text += oPsnInfo[0].ClassDate.ToString().Substring(0, 4) + "/" + oPsnInfo[0].ClassDate.ToString().Substring(4, 2) + "/" + oPsnInfo[0].ClassDate.ToString().Substring(6, 2);
+            labelDepartment.Text += oPsnInfo[0].DeptName.ToString();
+
+            // The shift date is saved in ClockIn.tmpDate so that it can be read outside this page.
+            ClockIn.tmpDate = oPsnInfo[0].ClassDate;
+
+            var itemTemplate = new DataTemplate(typeof(ClockInPageCell));
+            var headerTemplate = new DataTemplate(typeof(TitleViewCell));
+
+            var listView = new ListView
+            {
+                BackgroundColor = Color.White,
+                ItemsSource = oGrouped,
+                ItemTemplate = itemTemplate,
+                IsGroupingEnabled = true,
+                GroupDisplayBinding = new Binding("LongName"),
+                GroupHeaderTemplate = headerTemplate,
+                SeparatorColor = Color.FromHex("#e2e2e2"),
+            };
+            // Uneven rows are turned on so that wrapped address text is not clipped.
+            listView.HasUnevenRows = true;
+
+            var resLayout = new Grid
+            {
+                Padding = new Thickness(0, 0, 0, 0),
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
+                    new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
+                },
+                Children =
+                {
+                    { labelDepartment, 0, 0 },
+                    { labelName, 0, 1 },
+                    { labelAttr, 0, 2 },
+
+
+                    { labelDate,1, 0},
+                    { labelShift,1, 1},
+                    { labelType,1, 2},
+
+                },
+            };
+
+            var topLayout = new Grid
+            {
+                Padding = new Thickness(0, 5, 0, 0),
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition { Width = 80},
+                    new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
+                },
+                Children =
+                {
+                    { image,0, 0 },
+                    { resLayout, 1, 0 },
+                }
+            };
+
+
+            var defStartFinishGrid = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
+                    new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
+                },
+                Children =
+                {
+                    { btnClockInOn, 0, 0 },
+                    { btnClockInOff, 1, 0 },
+                }
+            };
+            var defStartFinishLayout = new StackLayout { Padding = new Thickness(20, 0, 20, 0), Children = { defStartFinishGrid } };
+
+            var resultGrid = new Grid
+            {
+                RowDefinitions =
+                {
+                    new RowDefinition {Height = GridLength.Auto},
+                    new RowDefinition { Height = new GridLength(1, GridUnitType.Absolute) },
+                    new RowDefinition { Height = GridLength.Auto },
+                    new RowDefinition { Height = middleHeight},
+                },
+                Children =
+                {
+                    { topLayout, 0, 0 }, // Grid Layout is zero-based
+                    { logoLayout, 0,1},
+                    { defStartFinishLayout, 0, 2},
+                    { vMiddle, 0,3}
+                }
+            };
+
+            var infoLayout = new StackLayout
+            {
+                Padding = new Thickness(20, 0, 20, 0),
+            };
+
+            if (listView != null)
+            {
+                var listViewLayout = new StackLayout
+                {
+                    Padding = new Thickness(20, 0, 20, 0),
+                    Children = {
+                    listView,
+                }
+                };
+
+                infoLayout = listViewLayout;
+            }
+
+            Content = new StackLayout
+            {
+                BackgroundColor = Color.White,
+                Children = {
+                    resultGrid,
+                    infoLayout,
+                }
+            };
+            return listView;
+        }
+
+        /// <summary>
+        /// The passed label is ignored and a new one is always returned, so callers must assign the
+        /// result. dFontSize multiplies the named size; 1 keeps it unchanged. An empty colour
+        /// argument leaves that colour at its default.
+        /// </summary>
+        public Label LabelFormat(Label oLabelControl, NamedSize namedSize, double dFontSize, String sLabelText, String sFontColorHex = "", String sBackGroundColor = "")
+        {
+            oLabelControl = new Label();
+            oLabelControl.FontSize = Device.GetNamedSize(namedSize, typeof(Label)) * dFontSize;
+            oLabelControl.Text = sLabelText;
+            oLabelControl.VerticalTextAlignment = TextAlignment.Center;
+
+            if (!String.IsNullOrEmpty(sBackGroundColor))
+                oLabelControl.BackgroundColor = Color.FromHex(sBackGroundColor);
+            if (!String.IsNullOrEmpty(sFontColorHex))
+                oLabelControl.TextColor = Color.FromHex(sFontColorHex);
+
+
+            return oLabelControl;
+        }
+
+
+        /// <summary>
+        /// Loads the attendance history into oGrouped. On the first load of a new day, it also
+        /// checks the login session, and any failure in that check replaces the app's MainPage with
+        /// the login page.
+        /// </summary>
+        public async Task GetlistViewData(ListView listView, int iFetchCount, int iStep)
+        {
+            Exception oError = null;
+            UserDialogs.Instance.ShowLoading("Loading", Acr.UserDialogs.MaskType.Black);
+            await Task.Delay(500);
+            try
+            {
+                #region region 檢查連線有效性
+                // The session is checked at most once per day, driven by sClockDate no longer
+                // matching today's date.
+                if (sClockDate != DateTime.Now.Date.ToString("yyyyMMdd"))
+                {
+                    int iDoType = 0;
+                    try
+                    {
+                        // The login check races a 30 second delay. If the delay wins, the shared
+                        // token is cancelled and a timeout is reported.
+                        var timeoutTask = Task.Delay(TimeSpan.FromSeconds(30));
+                        // The token source is shared through ClockIn. A cancelled one is disposed
+                        // and replaced so that the next check does not start out already
+                        // cancelled.
+                        if (ClockIn.cancellationTokenSource == null)
+                        {
+                            ClockIn.cancellationTokenSource = new System.Threading.CancellationTokenSource();
+                        }
+                        else if (ClockIn.cancellationTokenSource.IsCancellationRequested)
+                        {
+                            ClockIn.cancellationTokenSource.Dispose();
+                            ClockIn.cancellationTokenSource = new System.Threading.CancellationTokenSource();
+                        }
+
+                        var connectionTask = CheckLogin(ClockIn.cancellationTokenSource.Token);
+                        var completedTask = await Task.WhenAny(connectionTask, timeoutTask);
+
+                        if (completedTask == timeoutTask)
+                        {
+                            ClockIn.cancellationTokenSource.Cancel();
+                            throw new TimeoutException();
+                        }
+
+                        var checkLoginRes = await connectionTask;
+                        // Element 3 of the result being true means record initialization is
+                        // already in progress. In that case the parameter re-fetch is skipped to
+                        // avoid fetching twice.
+                        if (!Convert.ToBoolean(checkLoginRes[3]))//確保記錄初始化期間，不重覆取數
+                        {
+                            if (Convert.ToBoolean(checkLoginRes[0]))
+                            {
+                                var getParamRes = await GetParam();
+                                if (!Convert.ToBoolean(getParamRes[0]))
+                                {
+                                    UserDialogs.Instance.HideLoading();
+                                    ClockIn.CurrClockIn.MainPage = new NavigationPage(new LoginPage(2)) { BarBackgroundColor = Color.FromHex("007B8B") };
+                                    await ClockIn.CurrClockIn.MainPage.DisplayAlert(AppResources.Warning, Convert.ToString(getParamRes[1]), AppResources.Confirm);//伺服器連線異常
+                                    return;
+                                }
+                            }
+                            else
+                            {
+                                UserDialogs.Instance.HideLoading();
+                                ClockIn.CurrClockIn.MainPage = new NavigationPage(new LoginPage(2)) { BarBackgroundColor = Color.FromHex("007B8B") };
+                                await ClockIn.CurrClockIn.MainPage.DisplayAlert(AppResources.Warning, "嘗試重新登入失敗", AppResources.Confirm);
+                                return;
+                            }
+                        }
+                    }
+                    catch (TimeoutException ex)
+                    {
+                        oError = ex;
+                        iDoType = 1;
+                    }
+                    catch (Exception ex)
+                    {
+                        oError = ex;
+                        iDoType = 2;
+                    }
+                    // Errors are first recorded in the catch blocks and then handled here. Each
+                    // error returns the user to the login page with a message.
+                    switch (iDoType)
+                    {
+                        case 1:
+                            UserDialogs.Instance.HideLoading();
+                            ClockIn.CurrClockIn.MainPage = new NavigationPage(new LoginPage(2)) { BarBackgroundColor = Color.FromHex("007B8B") };
+                            await ClockIn.CurrClockIn.MainPage.DisplayAlert(AppResources.Warning, AppResources.Err_Connection2 + "\r\n如有切換網路請重啟APP", AppResources.Confirm);//連線api逾時
+                            return;
+                        case 2:
+                            Exception ex = oError;
+                            UserDialogs.Instance.HideLoading();
+                            ClockIn.CurrClockIn.MainPage = new NavigationPage(new LoginPage(2)) { BarBackgroundColor = Color.FromHex("007B8B") };
+                            await ClockIn.CurrClockIn.MainPage.DisplayAlert(AppResources.Warning, ex.Message, AppResources.Confirm);
+                            return;
+                        default:
+                            break;
+                    }
+                    oError = null;
+                }
+                #endregion
+                int iDoError = 0;
+                try
+                {
+                    // Per the call's own note, the records are read through the API and skipped if
+                    // they were already read. The loop below starts at iFetchCount - iStep, which
+                    // is 0 with the defaults of 100 and 100.
+                    await GetListData(iFetchCount, true, true);//改讀取api的方式(已讀取過則跳過不取)
+                    if (ohrmClockRec != null && ohrmClockRec.Count > 0)
+                    {
+                        for (int i = (iFetchCount - iStep); i < ohrmClockRec.Count; i++)
+                        {
+                            string sDate = ohrmClockRec[i].ClockDate.ToString();
+                            sDate = sDate.Substring(0, 4) + "/" + sDate.Substring(4, 2) + "/" + sDate.Substring(6, 2);
+                            // Newlines are removed from the address so that each row stays on one
+                            // line.
+                            string sSite = ohrmClockRec[i].Addr.Replace("\n", "");
+                            string sClockTime = string.Empty;
+                            // A ClockTime of "-1" means no time was recorded, and it is shown as
+                            // blank.
+                            if (ohrmClockRec[i].ClockTime != "-1")
+                            {
+                                sClockTime = ohrmClockRec[i].ClockTime.PadLeft(6, '0');
+                                sClockTime = sClockTime.Substring(0, 2) + ":" + sClockTime.Substring(2, 2) + ":" + sClockTime.Substring(4, 2);
+                            }
+                            else
+                            {
+                                sClockTime = "";
+                            }
+
+                            // A new group is started only when the date differs from the previous
+                            // group's date. This relies on the records arriving with same-date
+                            // entries next to each other; otherwise one date can appear in more
+                            // than one group.
+                            if (GroupedHistItem.LongName != sDate)
+                            {
+                                GroupedHistItem = new GroupedHistListItem(sDate);
+
+                                var oNewData = new HistListItem(bIsPhoto: false, sAccessoryID: "", sFileName: "", sDate: sDate, sTime: sClockTime, sSpot: sSite);
+                                GroupedHistItem.Add(oNewData);
+                                oGrouped.Add(GroupedHistItem);
+                            }
+                            else
+                            {
+                                var oNewData = new HistListItem(bIsPhoto: false, sAccessoryID: "", sFileName: "", sDate: sDate, sTime: sClockTime, sSpot: sSite);
+                                GroupedHistItem.Add(oNewData);
+                            }
+                        }
+
+                        if (oGrouped.Count > 0)
+                        {
+                            // The list is only rebound when there is at least one group. An empty
+                            // result leaves the previous binding in place.
+                            listView.IsRefreshing = true;
+                            listView.ItemsSource = oGrouped;
+                            listView.IsRefreshing = false;
+                        }
+                    }
+                    UserDialogs.Instance.HideLoading();//等待訊息顯示框隱藏
+                }
+                catch (Exception Ex)
+                {
+                    oError = Ex;
+                    iDoError = 1;
+                }
+                switch (iDoError)
+                {
+                    case 1:
+                        Exception Ex = oError;
+                        UserDialogs.Instance.HideLoading();//等待訊息顯示框隱藏
+                        await DisplayAlert(AppResources.Warning, Ex.Message, AppResources.Confirm);//發生錯誤
+                        break;
+                    default:
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                UserDialogs.Instance.HideLoading();//等待訊息顯示框隱藏
+                await DisplayAlert(AppResources.Warning, ex.Message, AppResources.Confirm);
             }
         }
 

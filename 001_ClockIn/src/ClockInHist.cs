@@ -310,7 +310,7 @@ namespace ClockIn
                 WidthRequest = 20,
                 HeightRequest = 20
             };
-            imageAccessory.SetBinding(IsVisibleProperty, "IsPhoto");
+            imageAccessory.SetBinding(Image.IsVisibleProperty, "IsPhoto");
 
             Label TimeTitle = new Label
             {

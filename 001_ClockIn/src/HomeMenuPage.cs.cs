@@ -144,7 +144,7 @@ namespace ClockIn
                         LoginItem.Password = "";
                         oLogin = ChangeClass();
                         await DependencyService.Get<FuncInterface>().WriteParaLogin(oLogin);
-                        CurrClockIn.Logout(0);
+                        ClockIn.CurrClockIn.Logout(0);
                         break;
                 }
                 // Clearing the selection lets the same item be picked again.

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using System.Xml;
-using ClockIn.Model;
 using System.Collections.ObjectModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Acr.UserDialogs;
-using ClockIn.Subview;
 
 namespace ClockIn.Views
 {
