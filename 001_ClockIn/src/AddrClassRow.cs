@@ -1,30 +1,31 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 
 namespace ClockIn
 {
     /// <summary>
-    /// One common address. Every change is raised, so the edit page's check box follows
-    /// IsMainAddr when another row clears it.
+    /// One common address. Only IsMainAddr raises PropertyChanged, so the edit page's check box
+    /// follows it when another row clears it.
     /// </summary>
     public class AddrClassRow : INotifyPropertyChanged
     {
-        string rowNo, addrName, addr, billNo;
-        bool isMainAddr;
+        public string RowNo { get; set; }
+        public string AddrName { get; set; }
+        public string Addr { get; set; }
+        public string BillNo { get; set; }
 
-        public string RowNo { get { return rowNo; } set { rowNo = value; OnPropertyChanged(); } }
-        public string AddrName { get { return addrName; } set { addrName = value; OnPropertyChanged(); } }
-        public string Addr { get { return addr; } set { addr = value; OnPropertyChanged(); } }
-        public bool IsMainAddr { get { return isMainAddr; } set { isMainAddr = value; OnPropertyChanged(); } }
-        public string BillNo { get { return billNo; } set { billNo = value; OnPropertyChanged(); } }
+        bool bIsMainAddr;
+        public bool IsMainAddr
+        {
+            get { return bIsMainAddr; }
+            set
+            {
+                bIsMainAddr = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("IsMainAddr"));
+            }
+        }
 
         public event PropertyChangedEventHandler PropertyChanged;
-
-        void OnPropertyChanged([CallerMemberName] string sName = "")
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(sName));
-        }
     }
 
     /// <summary>
