@@ -8,7 +8,8 @@ namespace ClockIn
 {
     /// <summary>
     /// Page for changing the login password: verifies the old password locally, sends old and new
-    /// to the service, then logs in again and checks the app version before logging out.
+    /// to the service, then logs in again, checks the app version and loads the parameters before
+    /// returning to the home page.
     /// </summary>
     public class PwdModify : BasePage
     {
@@ -258,8 +259,8 @@ namespace ClockIn
                                     {
                                         oLogin.IsPass = true;
                                         // IsPass is kept only when the user chose to keep the
-                                        // password; it is written to storage and then a logout
-                                        // with mode 3 follows.
+                                        // password; it is written to storage and then the home
+                                        // page follows.
                                         LoginItem.IsPass = true;       //一定要，否則登出時會自動登入失敗
                                     }
                                     else
@@ -271,7 +272,7 @@ namespace ClockIn
                                     Parameter.Version = System.Convert.ToString(arrReturnVer[1]);
 
                                     await DisplayAlert(Resx.AppResources.PwdModify, Resx.AppResources.PwdModifySuccess, Resx.AppResources.Confirm);
-                                    ClockIn.CurrClockIn.Logout(3);
+                                    await ShowHomePage();
                                 }
 
                                 else
@@ -316,11 +317,27 @@ namespace ClockIn
                                 Parameter.Version = System.Convert.ToString(arrReturnVer[1]);
 
                                 await DisplayAlert(Resx.AppResources.PwdModify, Resx.AppResources.PwdModifySuccess, Resx.AppResources.Confirm);
-                                ClockIn.CurrClockIn.Logout(3);
+                                await ShowHomePage();
                             }
                         }
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// 取得設備參數後回到首頁：首頁的頁籤讀取人員資料，從強制變更密碼進來時尚未取得。
+        /// </summary>
+        private async Task ShowHomePage()
+        {
+            Object[] oObj = await GetParam();
+            if (Convert.ToBoolean(oObj[0]))
+            {
+                ClockIn.CurrClockIn.Logout(3);
+            }
+            else    // 拿參數表異常
+            {
+                await DisplayAlert(Resx.AppResources.Warning, Convert.ToString(oObj[1]), Resx.AppResources.Confirm);
             }
         }
 

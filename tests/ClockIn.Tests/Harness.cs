@@ -201,6 +201,9 @@ namespace ClockIn.Tests
                 }
         }
 
+        /// <summary>The "! error" lines of every screen so far: what the app threw and did not catch.</summary>
+        public string[] Errors { get { lock (screens) return screens.SelectMany(x => x.Split('\n')).Where(l => l.StartsWith("! error")).ToArray(); } }
+
         static string Tail(string s) => s.Length > 3000 ? s.Substring(s.Length - 3000) : s;
 
         /// <summary>The [n] of the first numbered line that shows the text, after the line that shows

@@ -75,23 +75,38 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J10_PasswordChange_SucceedsAndSignsInAgainWithTheNewOne()
+        public void J10_PasswordChange_ForcedAtSignInAndFromTheMenu_SignsInAgainWithTheNewOne()
         {
             using (var s = Server.Start())
             {
                 string home;
-                using (var p = Phone.SignIn(s))
+                using (var p = new Phone())
                 {
-                    p.Do("menu").Do("tap 密碼變更").WaitFor("button: 儲存變更");
-                    p.Do("type 請輸入原密碼=1234").Do("type 請輸入新密碼=5678").Do("type 請再次輸入新密碼=5678");
-                    p.Do("tap 儲存變更").WaitFor("密碼變更成功");
-                    p.Do("tap 確定").WaitFor("tabs:");
+                    p.Fill(s.Url, "DEMO", "A003", "0000");
+                    p.Do("tap 登入").WaitFor("首次登入，請變更初始密碼");
+                    p.Do("tap 確定").WaitFor("button: 儲存變更");
+                    var tabs = Change(p, "0000", "5678");
+                    Assert.Contains("姓名：陳志強", tabs);
+                    Assert.Empty(p.Errors);
                     Assert.Contains("<Password>5678</Password>", p.Saved);
                     home = p.Home;
                 }
                 using (var p = new Phone(home))
+                {
                     p.WaitFor("tabs:");
+                    p.Do("menu").Do("tap 密碼變更").WaitFor("button: 儲存變更");
+                    Change(p, "5678", "1234");
+                    Assert.Contains("<Password>1234</Password>", p.Saved);
+                }
             }
+        }
+
+        /// <summary>Types the old and the new password on the password page and saves; it ends on the home page.</summary>
+        static string Change(Phone p, string oldPassword, string newPassword)
+        {
+            p.Do("type 請輸入原密碼=" + oldPassword).Do("type 請輸入新密碼=" + newPassword).Do("type 請再次輸入新密碼=" + newPassword);
+            p.Do("tap 儲存變更").WaitFor("密碼變更成功");
+            return p.Do("tap 確定").WaitFor("tabs:");
         }
     }
 }
