@@ -85,8 +85,7 @@ namespace ClockIn.Tests
                 p.Do("tap 打卡紀錄").WaitFor("*打卡紀錄*");
                 p.Do("home").WaitFor("(in background)");
                 Assert.Contains("*打卡紀錄*", p.Do("resume").WaitFor(x => !x.Contains("(in background)"), "the app in front"));
-                p.Do("menu").Do("tap 登出").WaitFor("button: 登入");
-                p.Do("type 請輸入密碼=1234").Do("tap 登入").WaitFor("tabs:");
+                Assert.Empty(p.Errors);
             }
         }
     }

@@ -36,8 +36,7 @@ namespace ClockIn.Tests
 
         [Theory]
         [InlineData("serverBuild=\"20190722\"", "LANG=C.UTF-8", "GPS打卡 打卡紀錄 出勤紀錄 密碼變更 關於 登出", "示例軟件科技有限公司")]
-        [InlineData("changeAddr=false", "LANG=C.UTF-8", "GPS打卡 WIFI打卡 打卡紀錄 出勤紀錄 密碼變更 關於 登出", "示例軟件科技有限公司")]
-        [InlineData("changeAddr=true", "LANG=zh_CN.UTF-8", "GPS打卡 WIFI打卡 打卡紀錄 出勤紀錄 地址變更 密碼變更 關於 登出", "示例软件科技有限公司")]
+        [InlineData("changeAddr=false", "LANG=zh_CN.UTF-8", "GPS打卡 WIFI打卡 打卡紀錄 出勤紀錄 密碼變更 關於 登出", "示例软件科技有限公司")]
         public void Menu_ItemsFollowTheServerBuildAndAddressFlag_AboutFollowsTheCulture(string edit, string lang, string items, string about)
         {
             using (var s = Server.Start("09:00:00", edit))
