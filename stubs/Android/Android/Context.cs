@@ -32,18 +32,13 @@ namespace Android.Content.PM
     public enum Permission { Denied = -1, Granted = 0 }
 
     [Flags]
-    public enum ConfigChanges
-    {
-        Locale = 4, Keyboard = 16, KeyboardHidden = 32, Orientation = 128, ScreenLayout = 256,
-        UiMode = 512, ScreenSize = 1024, SmallestScreenSize = 2048
-    }
+    public enum ConfigChanges { Orientation = 1, ScreenSize = 2 }
 
-    [Flags]
-    public enum PackageInfoFlags { Activities = 1, Permissions = 4096 }
+    /// <summary>The app passes 0: no flags.</summary>
+    public enum PackageInfoFlags { }
 
     public class PackageInfo
     {
-        public string PackageName { get; internal set; }
         public string VersionName { get; internal set; }
     }
 
@@ -57,11 +52,7 @@ namespace Android.Content.PM
             var m = AppManifest.Load();
             if (packageName != m.Package)
                 throw new NameNotFoundException(packageName);
-            return new PackageInfo
-            {
-                PackageName = m.Package,
-                VersionName = m.VersionName
-            };
+            return new PackageInfo { VersionName = m.VersionName };
         }
     }
 

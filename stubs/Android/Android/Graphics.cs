@@ -18,17 +18,14 @@ namespace Android.Graphics
 
         internal Bitmap(SD.Bitmap image) { this.image = image; }
 
-        SD.Bitmap Image => image ?? throw new InvalidOperationException("Can't call on a recycled bitmap");
-
-        public int Width => Image.Width;
-        public int Height => Image.Height;
+        SD.Bitmap Image => image ?? throw new InvalidOperationException("bitmap recycled");
 
         public AndroidBitmapInfo GetBitmapInfo() =>
-            new AndroidBitmapInfo { Width = (uint)Width, Height = (uint)Height };
+            new AndroidBitmapInfo { Width = (uint)Image.Width, Height = (uint)Image.Height };
 
         public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter)
         {
-            if (dstWidth <= 0 || dstHeight <= 0) throw new ArgumentException("width and height must be > 0");
+            if (dstWidth <= 0 || dstHeight <= 0) throw new ArgumentException("empty size");
             var dst = new SD.Bitmap(dstWidth, dstHeight, SD.Imaging.PixelFormat.Format32bppArgb);
             using (var g = SD.Graphics.FromImage(dst))
             {
@@ -64,16 +61,14 @@ namespace Android.Graphics
 
     public static class BitmapFactory
     {
+        /// <summary>Decoding hints the app sets; here a file is always decoded in full.</summary>
         public class Options
         {
             public bool InJustDecodeBounds { get; set; }
             public bool InPurgeable { get; set; }
-            public int OutWidth { get; set; }
-            public int OutHeight { get; set; }
         }
 
-        /// <summary>The decoded file, or null when it is missing or not an image. With
-        /// InJustDecodeBounds only the options' OutWidth/OutHeight are set and null is returned.</summary>
+        /// <summary>The decoded file, or null when it is missing or not an image.</summary>
         public static Bitmap DecodeFile(string pathName, Options opts = null)
         {
             SD.Bitmap bmp;
@@ -83,12 +78,6 @@ namespace Android.Graphics
                     bmp = new SD.Bitmap(img);
             }
             catch (Exception e) when (e is IOException || e is ArgumentException || e is UnauthorizedAccessException || e is OutOfMemoryException) { return null; }
-            if (opts != null)
-            {
-                opts.OutWidth = bmp.Width;
-                opts.OutHeight = bmp.Height;
-                if (opts.InJustDecodeBounds) { bmp.Dispose(); return null; }
-            }
             return new Bitmap(bmp);
         }
     }
@@ -98,7 +87,7 @@ namespace Android.Net.Wifi
 {
     public class WifiInfo
     {
-        /// <summary>The network name in double quotes, or "&lt;unknown ssid&gt;" when not connected.</summary>
+        /// <summary>The network name in double quotes, or null when not connected.</summary>
         public string SSID { get; internal set; }
         /// <summary>The access point's MAC "aa:bb:cc:dd:ee:ff", or null when not connected.</summary>
         public string BSSID { get; internal set; }
@@ -113,7 +102,7 @@ namespace Android.Net.Wifi
                 var s = Environment.GetEnvironmentVariable("DEVICE_WIFI");
                 int comma = s?.LastIndexOf(',') ?? -1;
                 if (comma < 0 || comma == s.Length - 1)
-                    return new WifiInfo { SSID = "<unknown ssid>", BSSID = null };
+                    return new WifiInfo();
                 return new WifiInfo
                 {
                     SSID = "\"" + s.Substring(0, comma).Trim() + "\"",

@@ -8,65 +8,47 @@ using System.Threading.Tasks;
 
 namespace Xamarin.Essentials
 {
-    public enum GeolocationAccuracy { Default = 0, Lowest = 1, Low = 2, Medium = 3, High = 4, Best = 5 }
+    public enum GeolocationAccuracy { High }
 
-    public enum DistanceUnits { Kilometers, Miles }
+    public enum DistanceUnits { Kilometers }
 
+    /// <summary>The fix is read at once, so accuracy and timeout change nothing here.</summary>
     public class GeolocationRequest
     {
-        public GeolocationRequest() { }
-        public GeolocationRequest(GeolocationAccuracy accuracy) { DesiredAccuracy = accuracy; }
-        public GeolocationRequest(GeolocationAccuracy accuracy, TimeSpan timeout) : this(accuracy) { Timeout = timeout; }
-
-        public GeolocationAccuracy DesiredAccuracy { get; set; } = GeolocationAccuracy.Default;
-        public TimeSpan Timeout { get; set; }
+        public GeolocationRequest(GeolocationAccuracy accuracy, TimeSpan timeout) { }
     }
 
     public class Location
     {
-        public Location() { }
         public Location(double latitude, double longitude)
         {
             Latitude = latitude;
             Longitude = longitude;
-            Timestamp = DateTimeOffset.UtcNow;
         }
 
-        public double Latitude { get; set; }
-        public double Longitude { get; set; }
-        public DateTimeOffset Timestamp { get; set; }
+        public double Latitude { get; }
+        public double Longitude { get; }
 
         /// <summary>Great-circle (haversine) distance on the mean Earth radius.</summary>
         public static double CalculateDistance(Location locationStart, Location locationEnd, DistanceUnits units)
         {
-            const double earthRadiusKm = 6371.0, kmPerMile = 1.609344;
+            const double earthRadiusKm = 6371.0;
             double Rad(double d) => d * Math.PI / 180.0;
             double dLat = Rad(locationEnd.Latitude - locationStart.Latitude);
             double dLon = Rad(locationEnd.Longitude - locationStart.Longitude);
             double a = Math.Pow(Math.Sin(dLat / 2), 2) +
                        Math.Cos(Rad(locationStart.Latitude)) * Math.Cos(Rad(locationEnd.Latitude)) * Math.Pow(Math.Sin(dLon / 2), 2);
-            double km = earthRadiusKm * 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
-            return units == DistanceUnits.Miles ? km / kmPerMile : km;
+            return earthRadiusKm * 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
         }
-
-        public override string ToString() => FormattableString.Invariant($"Latitude: {Latitude}, Longitude: {Longitude}");
     }
 
     public static class Geolocation
     {
-        public static Task<Location> GetLastKnownLocationAsync() => Fix();
-
-        public static Task<Location> GetLocationAsync() => GetLocationAsync(new GeolocationRequest());
-
-        public static Task<Location> GetLocationAsync(GeolocationRequest request, CancellationToken cancelToken = default)
+        public static async Task<Location> GetLocationAsync(GeolocationRequest request, CancellationToken cancelToken = default)
         {
             cancelToken.ThrowIfCancellationRequested();
-            return Fix();
-        }
-
-        static async Task<Location> Fix()
-        {
-            await Permissions.EnsureGrantedAsync<Permissions.LocationWhenInUse>();
+            if (await Permissions.RequestAsync<Permissions.LocationWhenInUse>() != PermissionStatus.Granted)
+                throw new UnauthorizedAccessException("permission denied");
             var parts = Environment.GetEnvironmentVariable("DEVICE_LOCATION")?.Split(',');
             if (parts == null || parts.Length != 2 ||
                 !double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var lat) ||

@@ -34,8 +34,7 @@ namespace Xamarin.Essentials
 
         internal static Task<Permission[]> RequestPermissions(string[] permissions)
         {
-            var activity = CurrentActivity ?? throw new NullReferenceException(
-                "The current Activity can not be detected. Ensure that you have called Init in your Activity or Application class.");
+            var activity = CurrentActivity ?? throw new InvalidOperationException("no activity");
             var tcs = new TaskCompletionSource<Permission[]>(TaskCreationOptions.RunContinuationsAsynchronously);
             int code;
             lock (pending) pending[code = nextCode++] = tcs;
@@ -50,10 +49,8 @@ namespace Xamarin.Essentials
         DevicePlatform(string name) { this.name = name; }
         public static DevicePlatform Android { get; } = new DevicePlatform("Android");
         public static DevicePlatform iOS { get; } = new DevicePlatform("iOS");
-        public static DevicePlatform UWP { get; } = new DevicePlatform("UWP");
         public override bool Equals(object obj) => obj is DevicePlatform p && p.name == name;
         public override int GetHashCode() => name?.GetHashCode() ?? 0;
-        public override string ToString() => name;
         public static bool operator ==(DevicePlatform a, DevicePlatform b) => a.name == b.name;
         public static bool operator !=(DevicePlatform a, DevicePlatform b) => a.name != b.name;
     }
@@ -63,7 +60,7 @@ namespace Xamarin.Essentials
         public static DevicePlatform Platform => DevicePlatform.Android;
     }
 
-    public enum NetworkAccess { Unknown = 0, None = 1, Local = 2, ConstrainedInternet = 3, Internet = 4 }
+    public enum NetworkAccess { None, Internet }
 
     public static class Connectivity
     {
@@ -71,12 +68,7 @@ namespace Xamarin.Essentials
             Enum.TryParse(Environment.GetEnvironmentVariable("DEVICE_NETWORK")?.Trim(), true, out NetworkAccess a) ? a : NetworkAccess.Internet;
     }
 
-    public enum PermissionStatus { Unknown = 0, Denied = 1, Disabled = 2, Granted = 3, Restricted = 4 }
-
-    public class PermissionException : UnauthorizedAccessException
-    {
-        public PermissionException(string message) : base(message) { }
-    }
+    public enum PermissionStatus { Unknown, Denied, Granted }
 
     public static class Permissions
     {
@@ -87,12 +79,6 @@ namespace Xamarin.Essentials
         public static bool ShouldShowRationale<T>() where T : BasePermission, new() =>
             new T() is BasePlatformPermission p && Platform.CurrentActivity != null &&
             p.RequiredPermissions.Any(x => ActivityCompat.ShouldShowRequestPermissionRationale(Platform.CurrentActivity, x));
-
-        internal static async Task EnsureGrantedAsync<T>() where T : BasePermission, new()
-        {
-            if (await RequestAsync<T>() != PermissionStatus.Granted)
-                throw new PermissionException($"{typeof(T).Name} permission was not granted: Denied");
-        }
 
         public abstract class BasePermission
         {
@@ -108,9 +94,6 @@ namespace Xamarin.Essentials
 
             public override Task<PermissionStatus> CheckStatusAsync()
             {
-                var declared = AppManifest.Load().Permissions;
-                foreach (var p in RequiredPermissions.Where(p => !declared.Contains(p)))
-                    throw new PermissionException($"You need to declare using the permission: `{p}` in your AndroidManifest.xml");
                 if (RequiredPermissions.All(p => ActivityCompat.CheckSelfPermission(Platform.CurrentActivity, p) == Permission.Granted))
                     return Task.FromResult(PermissionStatus.Granted);
                 lock (asked)
@@ -130,11 +113,6 @@ namespace Xamarin.Essentials
         public class LocationWhenInUse : BasePlatformPermission
         {
             public override string[] RequiredPermissions => new[] { AManifest.Permission.AccessCoarseLocation, AManifest.Permission.AccessFineLocation };
-        }
-
-        public class Camera : BasePlatformPermission
-        {
-            public override string[] RequiredPermissions => new[] { AManifest.Permission.Camera };
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stands in for Xamarin.Forms.Platform.Android's Forms class and the services it installs into the
 // real Xamarin.Forms core: Device.PlatformServices (main thread, timers, named sizes, hashes, web
 // streams, assemblies, user store), Device.Info (a 360x640 dp phone at 3x), the animation ticker
-// and the system resources (Device.Styles) the Application asks the DependencyService for.
+// and the (empty) system resources the Application asks the DependencyService for.
 // Headless: nothing is drawn; the phone stand-in's screen prints the pages instead.
 using System;
 using System.Collections.Generic;
@@ -22,13 +22,10 @@ namespace Xamarin.Forms
     {
         static global::Android.Content.Context context;
 
-        /// <summary>The activity given to Init (obsolete on a device, still read by apps).</summary>
-        [Obsolete("Context is obsolete as of version 2.5. Please use a local context instead.")]
+        /// <summary>The activity given to Init.</summary>
         public static global::Android.Content.Context Context => context;
 
         public static bool IsInitialized { get; private set; }
-
-        public static void SetFlags(params string[] flags) => Device.SetFlags(flags);
 
         /// <summary>Installs the headless Android platform into Xamarin.Forms. Usable in-process:
         /// Forms.Init(new Android.App.Activity(), null) starts a main thread when none runs.</summary>
@@ -44,9 +41,6 @@ namespace Xamarin.Forms
             DependencyService.Register<ISystemResourcesProvider, AndroidSystemResources>();
             IsInitialized = true;
         }
-
-        public static void Init(global::Android.Content.Context activity, global::Android.OS.Bundle bundle, Assembly resourceAssembly)
-            => Init(activity, bundle);
     }
 }
 
@@ -68,23 +62,9 @@ namespace Xamarin.Forms.Platform.Android
 
         public Ticker CreateTicker() => new LooperTicker();
 
-        // Android's sp sizes for the named sizes (Forms' AppCompat values).
-        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes)
-        {
-            switch (size)
-            {
-                case NamedSize.Micro: return 10;
-                case NamedSize.Small: return 14;
-                case NamedSize.Medium: return 17;
-                case NamedSize.Large: return 22;
-                case NamedSize.Body: return 16;
-                case NamedSize.Caption: return 12;
-                case NamedSize.Header: return 96;
-                case NamedSize.Subtitle: return 16;
-                case NamedSize.Title: return 24;
-                default: return 14;
-            }
-        }
+        // Nothing is drawn, so any size will do: larger for each step up from Micro.
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) =>
+            size == NamedSize.Micro ? 10 : size == NamedSize.Small ? 12 : size == NamedSize.Large ? 20 : 15;
 
         public Color GetNamedColor(string name) => Color.Default;
 
@@ -123,7 +103,7 @@ namespace Xamarin.Forms.Platform.Android
         // No native views: measure text roughly as a phone would (8 dp a character, 20 dp a line).
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint)
         {
-            string text = (view as Label)?.Text ?? (view as Button)?.Text ?? (view as Entry)?.Text ?? (view as Editor)?.Text ?? "";
+            string text = (view as Label)?.Text ?? (view as Button)?.Text ?? (view as Entry)?.Text ?? "";
             var size = new Size(Math.Min(widthConstraint, Math.Max(40, text.Length * 8)), 20 * Math.Max(1, text.Split('\n').Length) + 8);
             return new SizeRequest(size, size);
         }
@@ -137,22 +117,10 @@ namespace Xamarin.Forms.Platform.Android
         public override double ScalingFactor => 3;
     }
 
-    /// <summary>Device.Styles as dynamic resources (Android's text appearances).</summary>
+    /// <summary>The Application asks for the system resources; the app reads none of Device.Styles.</summary>
     sealed class AndroidSystemResources : ISystemResourcesProvider
     {
-        public IResourceDictionary GetSystemResources()
-        {
-            Style Text(double size) => new Style(typeof(Label)) { Setters = { new Setter { Property = Label.FontSizeProperty, Value = size } } };
-            return new ResourceDictionary
-            {
-                [Device.Styles.TitleStyleKey] = Text(24),
-                [Device.Styles.SubtitleStyleKey] = Text(16),
-                [Device.Styles.BodyStyleKey] = Text(16),
-                [Device.Styles.CaptionStyleKey] = Text(12),
-                [Device.Styles.ListItemTextStyleKey] = Text(16),
-                [Device.Styles.ListItemDetailTextStyleKey] = Text(14),
-            };
-        }
+        public IResourceDictionary GetSystemResources() => new ResourceDictionary();
     }
 
     /// <summary>Animation frames every 16 ms on the main thread while anything animates.</summary>

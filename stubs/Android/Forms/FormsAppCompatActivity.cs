@@ -2,8 +2,8 @@
 // LoadApplication hands the Application to a platform that keeps the modal stack (the global
 // INavigation behind Application.NavigationProxy), marks the pages it holds IsPlatformEnabled,
 // sends Appearing/Disappearing as the shown pages change (MainPage, modals, NavigationPage,
-// TabbedPage tabs, FlyoutPage/MasterDetailPage detail), turns DisplayAlert, DisplayActionSheet and
-// DisplayPromptAsync into dialogs that wait for an answer, and runs OnStart, OnSleep and OnResume.
+// TabbedPage tabs, FlyoutPage/MasterDetailPage detail), turns DisplayAlert and DisplayActionSheet
+// into dialogs that wait for an answer, and runs OnStart, OnSleep and OnResume.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,11 +30,10 @@ namespace Xamarin.Forms.Platform.Android
             => base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
     }
 
-    /// <summary>A dialog on the screen: an alert, an action sheet or a prompt, answered by one of its buttons.</summary>
+    /// <summary>A dialog on the screen: an alert or an action sheet, answered by one of its buttons.</summary>
     public sealed class Dialog
     {
-        public string Title, Message, Placeholder, Input;
-        public bool HasInput;
+        public string Title, Message;
         public List<string> Buttons = new List<string>();
         internal Action<int> Answer;    // button index, -1 for back (cancel)
     }
@@ -45,7 +44,6 @@ namespace Xamarin.Forms.Platform.Android
         public Application Application { get; }
         readonly List<Page> modals = new List<Page>();
         readonly List<Dialog> dialogs = new List<Dialog>();
-        readonly HashSet<Page> busy = new HashSet<Page>();
         List<Page> shown = new List<Page>();
         public bool Sleeping { get; private set; }
 
@@ -69,21 +67,6 @@ namespace Xamarin.Forms.Platform.Android
                 if (a.Cancel != null) items.Add(a.Cancel);
                 Show(new Dialog { Title = a.Title, Buttons = items, Answer = i => a.SetResult(i < 0 ? a.Cancel : items[i]) });
             });
-            MessagingCenter.Subscribe<Page, PromptArguments>(this, Page.PromptSignalName, (p, a) =>
-            {
-                Dialog d = null;
-                d = new Dialog
-                {
-                    Title = a.Title, Message = a.Message, HasInput = true, Placeholder = a.Placeholder, Input = a.InitialValue ?? "",
-                    Buttons = new[] { a.Accept, a.Cancel }.Where(b => b != null).ToList(),
-                    Answer = i => a.SetResult(i == 0 ? d.Input : null),
-                };
-                Show(d);
-            });
-            MessagingCenter.Subscribe<Page, bool>(this, Page.BusySetSignalName, (p, on) => OnMain(() =>
-            {
-                if (on) busy.Add(p); else busy.Remove(p);
-            }));
             Looper.Main.Idle += Sync;
         }
 
@@ -93,8 +76,6 @@ namespace Xamarin.Forms.Platform.Android
             Application.PropertyChanging -= OnAppChanging;
             MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
             MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
-            MessagingCenter.Unsubscribe<Page, PromptArguments>(this, Page.PromptSignalName);
-            MessagingCenter.Unsubscribe<Page, bool>(this, Page.BusySetSignalName);
         }
 
         // As Android builds a new platform for a new MainPage, the modal stack goes with the old one.
@@ -115,8 +96,6 @@ namespace Xamarin.Forms.Platform.Android
             dialogs.Remove(d);
             d.Answer(button);
         }
-
-        public bool IsBusy => shown.Any(busy.Contains);
 
         /// <summary>The page on top: the last modal page, else MainPage.</summary>
         public Page Top => modals.Count > 0 ? modals[modals.Count - 1] : Application.MainPage;
@@ -191,8 +170,7 @@ namespace Xamarin.Forms.Platform.Android
         public IReadOnlyList<Page> ModalStack => modals.ToList();
         public IReadOnlyList<Page> NavigationStack => new List<Page>();
 
-        static Exception NoGlobal(string what) =>
-            new InvalidOperationException(what + " is not supported globally on Android, please use a NavigationPage.");
+        static Exception NoGlobal(string what) => new InvalidOperationException(what + ": no NavigationPage");
 
         public void InsertPageBefore(Page page, Page before) => throw NoGlobal("InsertPageBefore");
         public Task<Page> PopAsync() => throw NoGlobal("PopAsync");
@@ -206,7 +184,7 @@ namespace Xamarin.Forms.Platform.Android
         public Task PushModalAsync(Page modal) => PushModalAsync(modal, true);
         public Task PushModalAsync(Page modal, bool animated)
         {
-            if (modals.Contains(modal)) throw new InvalidOperationException("The page is already on the modal stack.");
+            if (modals.Contains(modal)) throw new InvalidOperationException("page already shown");
             modals.Add(modal);
             return Task.CompletedTask;
         }
@@ -214,7 +192,7 @@ namespace Xamarin.Forms.Platform.Android
         public Task<Page> PopModalAsync() => PopModalAsync(true);
         public Task<Page> PopModalAsync(bool animated)
         {
-            if (modals.Count == 0) throw new InvalidOperationException("PopModalAsync failed because the modal stack is empty.");
+            if (modals.Count == 0) throw new InvalidOperationException("no modal page");
             var page = modals[modals.Count - 1];
             modals.RemoveAt(modals.Count - 1);
             return Task.FromResult(page);

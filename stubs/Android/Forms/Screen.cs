@@ -9,20 +9,19 @@
 //   one line per shown element in layout order (grids by row, then column); [n] numbers, from 1,
 //   what takes a tap or text; " (disabled)" ends a disabled one:
 //     <label text>    image: <source>    [n] button: <text>    [n] entry (<placeholder>): <text, * if password>
-//     [n] editor (<placeholder>): <text> [n] switch: on|off    [n] checkbox: [x]|[ ]
+//     [n] switch: on|off    [n] checkbox: [x]|[ ]
 //     [n] picker (<title>): a | *selected* | c                 (spinner)
 //     # <group header or table section>  [n] > <row: its labels and images joined by " | ">
 //     the controls inside a row or header follow it, indented by two spaces
 //   menu: <title>, then the side menu's elements in place of the page's, while it is open
-//   *** <dialog title>  *** <message line>  [n] input (<placeholder>): <text>  [n] (<button>)
-//   .. <loading text>                  while the loading indicator shows; ".. (busy)" for Page.IsBusy
+//   *** <dialog title>  *** <message line>  [n] (<button>)
+//   .. <loading text>                  while the loading indicator shows
 // Commands: tap T, type T=TEXT, pick T=K (item text, else 0-based index), back, menu, home,
 // resume, show, quit. T is a number [n] or text: the first element whose text equals it, else
 // the first whose line contains it, among those that take the command (only the dialog's, while
 // one is open). While the loading indicator shows (its mask takes the touches) they are refused.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -180,7 +179,6 @@ namespace Xamarin.Forms.Platform.Android
             {
                 if (!string.IsNullOrEmpty(d.Title)) b.Line("*** " + OneLine(d.Title));
                 if (d.Message != null) foreach (var l in Lines(d.Message)) b.Line("*** " + l);
-                if (d.HasInput) b.Add("", "input (" + d.Placeholder + "): " + d.Input, type: s => d.Input = s, keys: d.Placeholder).InDialog = true;
                 for (int i = 0; i < d.Buttons.Count; i++)
                 {
                     int k = i;
@@ -189,7 +187,6 @@ namespace Xamarin.Forms.Platform.Android
             }
             var loading = Acr.UserDialogs.UserDialogs.LoadingText;
             if (loading != null) b.Line((".. " + OneLine(loading)).TrimEnd());
-            if (platform.IsBusy) b.Line(".. (busy)");
         }
 
         static string TabText(Page p) => !string.IsNullOrEmpty(p.Title) ? p.Title : Source(p.IconImageSource);
@@ -206,7 +203,6 @@ namespace Xamarin.Forms.Platform.Android
                 case null: return "(none)";
                 case FileImageSource f: return f.File ?? "(none)";
                 case UriImageSource u: return u.Uri?.ToString() ?? "(none)";
-                case FontImageSource g: return g.Glyph;
                 default: return "(" + s.GetType().Name.Replace("ImageSource", "").ToLowerInvariant() + " image)";
             }
         }
@@ -214,16 +210,7 @@ namespace Xamarin.Forms.Platform.Android
         static string LabelText(Label l) =>
             l.FormattedText != null ? string.Concat(l.FormattedText.Spans.Select(s => s.Text)) : l.Text ?? "";
 
-        static Action GestureTap(View v)
-        {
-            var taps = v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
-            if (taps.Count == 0) return null;
-            return () => { foreach (var t in taps) t.SendTapped(v); };
-        }
-
-        static bool Interactive(View v) =>
-            v is Entry || v is Editor || v is SearchBar || v is Button || v is ImageButton || v is Switch || v is CheckBox
-            || v is Picker || v is DatePicker || v is TimePicker || v is Slider || v is Stepper || v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+        static bool Interactive(View v) => v is Entry || v is Button || v is Switch || v is CheckBox || v is Picker;
 
         static IEnumerable<View> Children(View v)
         {
@@ -233,13 +220,10 @@ namespace Xamarin.Forms.Platform.Android
 
         static string Masked(string text, bool password) => password ? new string('*', (text ?? "").Length) : text ?? "";
 
-        static void Type(InputView input, string text)
+        static void Type(Entry e, string text)
         {
-            if (input.MaxLength >= 0 && text.Length > input.MaxLength) text = text.Substring(0, input.MaxLength);
-            input.Text = text;
-            if (input is Entry e) ((IEntryController)e).SendCompleted();
-            else if (input is Editor ed) ((IEditorController)ed).SendCompleted();
-            else if (input is SearchBar sb) ((ISearchBarController)sb).OnSearchButtonPressed();
+            e.Text = text;
+            ((IEntryController)e).SendCompleted();
         }
 
         static void Click(IButtonController c) { c.SendPressed(); c.SendReleased(); c.SendClicked(); }
@@ -247,77 +231,39 @@ namespace Xamarin.Forms.Platform.Android
         static void View(Builder b, View v, string ind)
         {
             if (v == null || !v.IsVisible) return;
-            var tap = GestureTap(v);
             bool on = v.IsEnabled;
             switch (v)
             {
                 case Label l:
                     var lt = LabelText(l);
-                    if (tap != null || (b.Plain && lt.Length > 0)) b.Add(ind, lt, tap, enabled: on, keys: lt);
+                    if (b.Plain && lt.Length > 0) b.Add(ind, lt, enabled: on);
                     return;
                 case Image i:
-                    if (tap != null || b.Plain) b.Add(ind, "image: " + Source(i.Source), tap, enabled: on, keys: Source(i.Source));
+                    if (b.Plain) b.Add(ind, "image: " + Source(i.Source), enabled: on);
                     return;
                 case Entry e:
-                    b.Add(ind, "entry (" + e.Placeholder + "): " + Masked(e.Text, e.IsPassword), tap, s => Type(e, s), enabled: on && !e.IsReadOnly, keys: new[] { e.Placeholder, e.IsPassword ? null : e.Text });
-                    return;
-                case Editor ed:
-                    b.Add(ind, "editor (" + ed.Placeholder + "): " + ed.Text, tap, s => Type(ed, s), enabled: on && !ed.IsReadOnly, keys: new[] { ed.Placeholder, ed.Text });
-                    return;
-                case SearchBar sb:
-                    b.Add(ind, "search (" + sb.Placeholder + "): " + sb.Text, tap, s => Type(sb, s), enabled: on, keys: new[] { sb.Placeholder, sb.Text });
+                    b.Add(ind, "entry (" + e.Placeholder + "): " + Masked(e.Text, e.IsPassword), type: s => Type(e, s), enabled: on && !e.IsReadOnly, keys: new[] { e.Placeholder, e.IsPassword ? null : e.Text });
                     return;
                 case Button bt:
                     var bl = string.IsNullOrEmpty(bt.Text) ? Source(bt.ImageSource) : bt.Text;
-                    b.Add(ind, "button: " + bl, tap ?? (() => Click(bt)), enabled: on, keys: bl);
-                    return;
-                case ImageButton ib:
-                    b.Add(ind, "button: " + Source(ib.Source), tap ?? (() => Click(ib)), enabled: on, keys: Source(ib.Source));
+                    b.Add(ind, "button: " + bl, () => Click(bt), enabled: on, keys: bl);
                     return;
                 case Switch sw:
-                    b.Add(ind, "switch: " + (sw.IsToggled ? "on" : "off"), tap ?? (() => sw.IsToggled = !sw.IsToggled), enabled: on);
+                    b.Add(ind, "switch: " + (sw.IsToggled ? "on" : "off"), () => sw.IsToggled = !sw.IsToggled, enabled: on);
                     return;
                 case CheckBox cb:
-                    b.Add(ind, "checkbox: " + (cb.IsChecked ? "[x]" : "[ ]"), tap ?? (() => cb.IsChecked = !cb.IsChecked), enabled: on);
+                    b.Add(ind, "checkbox: " + (cb.IsChecked ? "[x]" : "[ ]"), () => cb.IsChecked = !cb.IsChecked, enabled: on);
                     return;
                 case Picker p:
                     var names = Enumerable.Range(0, p.Items.Count).Select(k => k == p.SelectedIndex ? "*" + p.Items[k] + "*" : p.Items[k]);
-                    b.Add(ind, "picker (" + p.Title + "): " + (p.Items.Count == 0 ? "(empty)" : string.Join(" | ", names)), tap,
+                    b.Add(ind, "picker (" + p.Title + "): " + (p.Items.Count == 0 ? "(empty)" : string.Join(" | ", names)),
                         pick: s => PickItem(p, s), enabled: on, keys: new[] { p.Title, p.SelectedItem?.ToString() ?? (p.SelectedIndex >= 0 ? p.Items[p.SelectedIndex] : null) });
-                    return;
-                case DatePicker dp:
-                    b.Add(ind, "date: " + dp.Date.ToString("yyyy-MM-dd"), tap, s => dp.Date = DateTime.Parse(s, CultureInfo.InvariantCulture), enabled: on);
-                    return;
-                case TimePicker tp:
-                    b.Add(ind, "time: " + tp.Time.ToString(@"hh\:mm"), tap, s => tp.Time = TimeSpan.Parse(s, CultureInfo.InvariantCulture), enabled: on);
-                    return;
-                case Slider sl:
-                    b.Add(ind, "slider: " + sl.Value.ToString(CultureInfo.InvariantCulture), tap, s => sl.Value = double.Parse(s, CultureInfo.InvariantCulture), enabled: on);
-                    return;
-                case Stepper st:
-                    b.Add(ind, "stepper: " + st.Value.ToString(CultureInfo.InvariantCulture), tap, s => st.Value = double.Parse(s, CultureInfo.InvariantCulture), enabled: on);
                     return;
                 case ActivityIndicator ai:
                     if (ai.IsRunning && b.Plain) b.Line(ind + "(spinner)");
                     return;
-                case ProgressBar pb:
-                    if (b.Plain) b.Line(ind + "progress: " + Math.Round(pb.Progress * 100) + "%");
-                    return;
                 case ListView lv: List(b, lv, ind); return;
                 case TableView tv: Table(b, tv, ind); return;
-                case WebView wv:
-                    if (b.Plain) b.Line(ind + "web: " + ((wv.Source as UrlWebViewSource)?.Url ?? "(html)"));
-                    return;
-            }
-            if (tap != null)
-            {
-                // A tappable container: one line with its texts, then the controls inside.
-                b.Add(ind, "> " + string.Join(" | ", Texts(v, true)), tap, enabled: on, keys: Texts(v, true).ToArray());
-                bool plain = b.Plain;
-                b.Plain = false;
-                foreach (var c in Children(v)) View(b, c, ind + "  ");
-                b.Plain = plain;
-                return;
             }
             foreach (var c in Children(v)) View(b, c, ind);
         }
@@ -348,16 +294,8 @@ namespace Xamarin.Forms.Platform.Android
             bool on = cell.IsEnabled;
             switch (cell)
             {
-                case SwitchCell sc:
-                    b.Add(ind, mark + sc.Text + ": " + (sc.On ? "on" : "off"), () => sc.On = !sc.On, enabled: on, keys: sc.Text);
-                    return;
-                case EntryCell ec:
-                    b.Add(ind, mark + ec.Label + " (" + ec.Placeholder + "): " + ec.Text, tap,
-                        s => { ec.Text = s; ((IEntryCellController)ec).SendCompleted(); }, enabled: on, keys: new[] { ec.Label, ec.Placeholder, ec.Text });
-                    return;
                 case TextCell tc:
-                    var parts = new[] { tc.Text, tc.Detail, (tc as ImageCell)?.ImageSource != null ? Source(((ImageCell)tc).ImageSource) : null }
-                        .Where(s => !string.IsNullOrEmpty(s)).ToArray();
+                    var parts = new[] { tc.Text, tc.Detail }.Where(s => !string.IsNullOrEmpty(s)).ToArray();
                     b.Add(ind, mark + string.Join(" | ", parts), tap, enabled: on, keys: parts);
                     return;
                 case ViewCell vc:
@@ -377,8 +315,6 @@ namespace Xamarin.Forms.Platform.Android
 
         static void List(Builder b, ListView lv, string ind)
         {
-            var header = ((IListViewController)lv).HeaderElement;
-            if (header is View hv) View(b, hv, ind);
             var items = ((ITemplatedItemsView<Cell>)lv).TemplatedItems;
             if (lv.IsGroupingEnabled)
             {

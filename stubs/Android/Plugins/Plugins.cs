@@ -31,12 +31,12 @@ namespace Plugin.Permissions
 {
     public class PermissionsImplementation
     {
-        const int RequestCode = 25;
+        const int RequestCode = 7; // not one of MainActivity's (0) nor Essentials' (from 1000)
         public static PermissionsImplementation Current { get; } = new PermissionsImplementation();
 
         TaskCompletionSource<bool> pending;
 
-        /// <summary>Completes the plug-in's own request (code 25): true when all were granted.</summary>
+        /// <summary>Completes the plug-in's own request (RequestCode): true when all were granted.</summary>
         public void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
             if (requestCode != RequestCode) return;
@@ -63,23 +63,9 @@ namespace Plugin.Permissions
 
 namespace Xamarin.Forms.Maps
 {
-    public struct Position : IEquatable<Position>
+    /// <summary>The app only declares a field of this type.</summary>
+    public struct Position
     {
-        /// <summary>Latitude clamped to [-90, 90], longitude wrapped into [-180, 180].</summary>
-        public Position(double latitude, double longitude)
-        {
-            Latitude = Math.Min(Math.Max(latitude, -90.0), 90.0);
-            Longitude = Math.Abs(longitude) > 180 ? (longitude % 360 + 540) % 360 - 180 : longitude;
-        }
-
-        public double Latitude { get; }
-        public double Longitude { get; }
-
-        public bool Equals(Position other) => Latitude == other.Latitude && Longitude == other.Longitude;
-        public override bool Equals(object obj) => obj is Position p && Equals(p);
-        public override int GetHashCode() => Latitude.GetHashCode() * 397 ^ Longitude.GetHashCode();
-        public static bool operator ==(Position a, Position b) => a.Equals(b);
-        public static bool operator !=(Position a, Position b) => !a.Equals(b);
     }
 }
 
@@ -87,14 +73,11 @@ namespace Xamarin
 {
     public static class FormsMaps
     {
-        public static bool IsInitialized { get; private set; }
-
         /// <summary>On a device this sets up the map views for the activity; the app shows no map,
         /// so only the activity is needed.</summary>
         public static void Init(Activity activity, Android.OS.Bundle bundle)
         {
             if (activity == null) throw new ArgumentNullException(nameof(activity));
-            IsInitialized = true;
         }
     }
 }

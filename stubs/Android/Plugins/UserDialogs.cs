@@ -5,7 +5,7 @@ using System;
 
 namespace Acr.UserDialogs
 {
-    public enum MaskType { Black, Clear, Gradient, None }
+    public enum MaskType { Black, Gradient }
 
     public interface IUserDialogs
     {
@@ -25,12 +25,7 @@ namespace Acr.UserDialogs
             instance = new Dialogs();
         }
 
-        public static IUserDialogs Instance
-        {
-            get => instance ?? throw new ArgumentException(
-                "In android, you must call UserDialogs.Init(Activity) from your first activity");
-            set => instance = value;
-        }
+        public static IUserDialogs Instance => instance ?? throw new InvalidOperationException("UserDialogs.Init not called");
 
         /// <summary>The loading title being shown, or null when no loading indicator shows.</summary>
         public static string LoadingText => loadingText;
