@@ -185,7 +185,7 @@ namespace CAPInteropService
                 default:
                     {
                         var s = store.Session(db, lang, account, Text(p[3]));
-                        DataTable t = Query.Run(store, s, (string)p[5], (string)p[7], (string)p[8], (string)p[9], (int)p[10]);
+                        DataTable t = Query.Run(store, s, (string)p[5], (string)p[8], (string)p[9], (int)p[10]);
                         return new object[] { t, "" };
                     }
             }

@@ -1,8 +1,8 @@
 // Stands in for the HR server's query engine behind GetQueryData: it builds the caller's rows of
-// a function (hrmPunchTime, HrmChkAttRpt) and applies the caller's where and sort text. The text
-// is parsed here (columns, 'literals', numbers, = <> != < <= > >=, LIKE, IN, IS NULL, BETWEEN,
-// AND, OR, NOT, parentheses; the "A." alias names the table) and evaluated on the rows, its
-// values kept as data: nothing is handed on as query text.
+// a function (hrmPunchTime, HrmChkAttRpt) and applies the caller's where and sort text, all fields
+// ("*"). The where text is parsed here as the app writes it (column = 'literal' or whole number,
+// joined by AND; the "A." alias names the table) and evaluated on the rows, its values kept as
+// data: nothing is handed on as query text.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -15,7 +15,7 @@ namespace CAPInteropService
 {
     public static class Query
     {
-        public static DataTable Run(Store st, Session s, string func, string fields, string where, string sort, int fetchCount)
+        public static DataTable Run(Store st, Session s, string func, string where, string sort, int fetchCount)
         {
             DataTable t;
             if (func == "hrmPunchTime") t = Punches(st, s.User);
@@ -29,12 +29,6 @@ namespace CAPInteropService
             var result = t.Clone();
             result.TableName = "Master";
             foreach (var r in rows) result.ImportRow(r);
-            if (!string.IsNullOrWhiteSpace(fields) && fields.Trim() != "*")
-            {
-                var keep = fields.Split(',').Select(f => Column(t, f.Trim())).ToList();
-                foreach (var c in t.Columns.Cast<DataColumn>().Where(c => !keep.Contains(c.ColumnName)))
-                    result.Columns.Remove(c.ColumnName);
-            }
             return result;
         }
 
@@ -73,7 +67,7 @@ namespace CAPInteropService
         {
             if (string.IsNullOrWhiteSpace(where)) return t.Rows.Cast<DataRow>();
             var p = new Parser(t, where);
-            Func<DataRow, bool> test = p.Or();
+            Func<DataRow, bool> test = p.And();
             if (!p.AtEnd) throw p.Error();
             return t.Rows.Cast<DataRow>().Where(test).ToList();
         }
@@ -130,7 +124,7 @@ namespace CAPInteropService
             {
                 t = table;
                 text = where;
-                var m = Regex.Matches(where, @"\s*('(?:[^']|'')*'|[A-Za-z_][A-Za-z0-9_]*(?:\.[A-Za-z_][A-Za-z0-9_]*)?|-?\d+(?:\.\d+)?|<>|!=|<=|>=|[=<>(),])");
+                var m = Regex.Matches(where, @"\s*('(?:[^']|'')*'|[A-Za-z_][A-Za-z0-9_]*(?:\.[A-Za-z_][A-Za-z0-9_]*)?|-?\d+|=)");
                 int end = 0;
                 foreach (Match x in m)
                 {
@@ -148,83 +142,19 @@ namespace CAPInteropService
             bool Eat(string w) { if (!Is(w)) return false; i++; return true; }
             void Need(string w) { if (!Eat(w)) throw Error(); }
 
-            public Func<DataRow, bool> Or()
+            public Func<DataRow, bool> And()
             {
-                var a = And();
-                while (Eat("or")) { var x = a; var y = And(); a = r => x(r) || y(r); }
+                var a = Equal();
+                while (Eat("and")) { var x = a; var y = Equal(); a = r => x(r) && y(r); }
                 return a;
             }
 
-            Func<DataRow, bool> And()
-            {
-                var a = Not();
-                while (Eat("and")) { var x = a; var y = Not(); a = r => x(r) && y(r); }
-                return a;
-            }
-
-            Func<DataRow, bool> Not()
-            {
-                if (Eat("not")) { var x = Not(); return r => !x(r); }
-                if (Eat("(")) { var x = Or(); Need(")"); return x; }
-                return Predicate();
-            }
-
-            Func<DataRow, bool> Predicate()
+            Func<DataRow, bool> Equal()
             {
                 var left = Operand();
-                if (Eat("is"))
-                {
-                    bool neg = Eat("not");
-                    Need("null");
-                    return r => IsNull(left(r)) != neg;
-                }
-                bool not = Eat("not");
-                if (Eat("like"))
-                {
-                    var pat = Operand();
-                    return r =>
-                    {
-                        object v = left(r), p = pat(r);
-                        if (IsNull(v) || IsNull(p)) return false;
-                        var rx = "^" + Regex.Escape(Store.Str(p)).Replace("%", ".*").Replace("_", ".") + "$";
-                        return Regex.IsMatch(Store.Str(v), rx, RegexOptions.IgnoreCase | RegexOptions.Singleline) != not;
-                    };
-                }
-                if (Eat("in"))
-                {
-                    Need("(");
-                    var list = new List<Func<DataRow, object>> { Operand() };
-                    while (Eat(",")) list.Add(Operand());
-                    Need(")");
-                    return r => !IsNull(left(r)) && list.Any(x => !IsNull(x(r)) && Compare(left(r), x(r)) == 0) != not;
-                }
-                if (Eat("between"))
-                {
-                    var lo = Operand();
-                    Need("and");
-                    var hi = Operand();
-                    return r => !IsNull(left(r)) && (Compare(left(r), lo(r)) >= 0 && Compare(left(r), hi(r)) <= 0) != not;
-                }
-                if (not) throw Error();
-                string op = Peek;
-                if (!new[] { "=", "<>", "!=", "<", "<=", ">", ">=" }.Contains(op)) throw Error();
-                i++;
+                Need("=");
                 var right = Operand();
-                return r =>
-                {
-                    object a = left(r), b = right(r);
-                    if (IsNull(a) || IsNull(b)) return false;
-                    int c = Compare(a, b);
-                    switch (op)
-                    {
-                        case "=": return c == 0;
-                        case "<": return c < 0;
-                        case "<=": return c <= 0;
-                        case ">": return c > 0;
-                        case ">=": return c >= 0;
-                        default: return c != 0;
-                    }
-                };
+                return r => !IsNull(left(r)) && !IsNull(right(r)) && Compare(left(r), right(r)) == 0;
             }
 
             Func<DataRow, object> Operand()
