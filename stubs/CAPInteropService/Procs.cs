@@ -105,7 +105,7 @@ namespace CAPInteropService
             bool files = prog == "hrmPunchTime";
             return DataSet(new[] { Row("tbPowerList",
                 "FilePath FileType ProgId OrgId OrgName TypeId TypeName BizAttr CompanyId PersonId CondString Use AddNew Browse Accessory A_Browse A_AddNew FOrgId",
-                files ? "1003" : "", files ? "jpg,jpeg,png" : "", prog, D.OrgId, D.OrgName, "", "", "", D.OrgId, U.PersonId, "",
+                files ? D.FilePath : "", files ? D.FileType : "", prog, D.OrgId, D.OrgName, "", "", "", D.OrgId, U.PersonId, "",
                 f.Contains("Use"), f.Contains("AddNew"), f.Contains("Browse"), f.Contains("Accessory"), f.Contains("A_Browse"), f.Contains("A_AddNew"), D.OrgId) });
         }
 
@@ -175,15 +175,16 @@ namespace CAPInteropService
             return true;
         }
 
-        /// <summary>Puts one of the caller's attachments at /Upload/1003/AccessoryId/name.</summary>
+        /// <summary>Puts one of the caller's attachments at /Upload/path/AccessoryId/name, the path
+        /// being the one the caller sends.</summary>
         object DownLoadAccessory(object[] p)
         {
             Need(p, 3);
-            string id = Store.Str(p[1]), name = Store.Str(p[2]);
+            string path = Store.Str(p[0]).Trim('/'), id = Store.Str(p[1]), name = Store.Str(p[2]);
             var a = D.Accessories.FirstOrDefault(x => x.Id.ToString(CultureInfo.InvariantCulture) == id && x.Name == name);
             if (a == null || !Can("hrmPunchTime", "A_Browse") || !st.PunchesOf(U).Any(x => x.Id == a.Punch))
                 throw new ServiceException("找不到附件 " + id + "/" + name);
-            st.PutFile("1003/" + id + "/" + name, a.Bytes);
+            st.PutFile(path + "/" + id + "/" + name, a.Bytes);
             return true;
         }
 

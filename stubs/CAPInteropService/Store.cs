@@ -12,7 +12,7 @@ namespace CAPInteropService
 {
     public class Data
     {
-        public string Database, ServerBuild, SystemVersion, VersionMessage, OrgId, OrgName;
+        public string Database, ServerBuild, SystemVersion, VersionMessage, OrgId, OrgName, FilePath, FileType;
         public bool Formal, Latest, ChangeAddr;
         public int MaxAddress, ClockInType, WifiRule;
         public List<Place> Places = new List<Place>();
