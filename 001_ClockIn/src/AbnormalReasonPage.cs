@@ -37,7 +37,7 @@ namespace ClockIn
             string sClassName = String.Empty;
             string tbD1 = Reason.sTbD1;
             // Converts the XML to a List<TbD1> form first. An empty result skips deserialization,
-            // and oTbD1 then keeps any earlier value.
+            // and oTbD1 then keeps any earlier value, or stays null and no class name is shown.
             tbD1 = XmlForClass(tbD1, "TbD1", true, "Table1");
             if (tbD1 != String.Empty)
             {
@@ -45,9 +45,8 @@ namespace ClockIn
                 StringReader sr = new StringReader(tbD1);
                 oTbD1 = (List<TbD1>)xser.Deserialize(sr);
             }
-            // oTbD1 is assumed non-null here. If WorkAtt appears more than once, the last value
-            // wins.
-            foreach (var row in oTbD1)
+            // If WorkAtt appears more than once, the last value wins.
+            foreach (var row in oTbD1 ?? new List<TbD1>())
             {
                 if (row.sKey == "WorkAtt")
                 {

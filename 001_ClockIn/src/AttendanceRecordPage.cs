@@ -56,7 +56,14 @@ namespace ClockIn
             iFetchCount = 20;
             iStep = 20;
             UserDialogs.Instance.ShowLoading("Loading", MaskType.Black);
-            await Task.Run(() => { GetlistViewData(); });
+            try
+            {
+                await Task.Run(() => GetlistViewData());
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert(AppResources.Warning, ex.Message, AppResources.Confirm);
+            }
             if (oGrouped.Count > 0)
             {
                 listView = new ListView
@@ -89,8 +96,8 @@ namespace ClockIn
 
                     })
                 };
-                // The footer appears only when at least iFetchCount rows came back.
-                if (oHrmChkAttRpt.Count>= iFetchCount )
+                // The footer appears only when more than iFetchCount rows came back.
+                if (oHrmChkAttRpt.Count> iFetchCount )
                 {
                     this.listView.Footer = FooterView;
                 }
@@ -139,7 +146,7 @@ namespace ClockIn
             // user and nothing further is parsed.
             if (output.Contains(" Error! "))
             {
-                await DisplayAlert(AppResources.Warning, output, AppResources.Confirm);
+                await Device.InvokeOnMainThreadAsync(() => DisplayAlert(AppResources.Warning, output, AppResources.Confirm));
             }
             else
             {
@@ -181,7 +188,7 @@ namespace ClockIn
 
                 if (output.Contains(" Error! "))
                 {
-                    await DisplayAlert(AppResources.Warning, output, AppResources.Confirm);
+                    await Device.InvokeOnMainThreadAsync(() => DisplayAlert(AppResources.Warning, output, AppResources.Confirm));
                 }
                 else
                 {
@@ -255,9 +262,9 @@ namespace ClockIn
                 }
 
 
-                if (oGrouped.Count > 0)
+                if (oGrouped.Count > 0 && this.listView != null)
                 {
-                    if (oHrmChkAttRpt.Count < iFetchCount)
+                    if (oHrmChkAttRpt.Count <= iFetchCount)
                     {
                         this.listView.Footer = null;
                     }

@@ -99,7 +99,6 @@ namespace ClockIn
 
             StackR.Children.Add(activityIndicator);
             StackL.Children.Add(label);
-            MainContainer.Children.Add(StackR);
             MainContainer.Children.Add(StackL);
         }
 
@@ -317,8 +316,9 @@ namespace ClockIn
                             if ((bool)((object[])oVersion)[3])
                             {
                                 // The address-change flag is queried only when the server matches
-                                // this build exactly, so iHaveHR stays at its previous value on
-                                // the older accepted builds.
+                                // this build exactly, so iHaveHR stays 0 on the older accepted
+                                // builds.
+                                iHaveHR = 0;
                                 if (iServerVer == iReSerVer)
                                 {
                                     object[] oAddr = new object[] { "EipAppParam", 0, "*", "", "", "", false, 1 };

@@ -153,9 +153,8 @@ namespace ClockIn
             string PowerList = DependencyService.Get<FuncInterface>().GetXmlData(oLogin, "GetPowerList_A", p1, false, "EipAppInfo");
 
 
-            // Only the missing data-source message for X_hrmAddrSet leaves the page, matched in
-            // both traditional and simplified Chinese; any other error text falls through to
-            // parsing.
+            // The missing data-source message for X_hrmAddrSet leaves the page, matched in both
+            // traditional and simplified Chinese; any other error text is shown and the page stops.
             if (PowerList.Contains("Error"))
             {
                 if (PowerList.Contains("無法獲取'X_hrmAddrSet'的數據源模型") || PowerList.Contains("无法获取'X_hrmAddrSet'的数据源模型"))
@@ -163,17 +162,24 @@ namespace ClockIn
                     Navigation.PushModalAsync(new HomePage());
                     return;
                 }
+                DisplayAlert(AppResources.Warning, PowerList, AppResources.Confirm);
+                return;
             }
 
             PowerList = BasePage.XmlForClass(PowerList, "TbPowerList", true, "tbPowerList");
 
-            // When the XML yields nothing, oTbPowerList keeps its earlier value, and is still null
-            // on the first load, so the index below depends on a prior successful load.
+            // When the XML yields nothing, oTbPowerList keeps its earlier value; with none yet
+            // there is no OrgId and PersonId to query with.
             if (PowerList != string.Empty)
             {
                 System.IO.TextReader r = new System.IO.StringReader(@PowerList);
                 System.Xml.Serialization.XmlSerializer x = new System.Xml.Serialization.XmlSerializer(typeof(System.Collections.Generic.List<TbPowerList>));
                 oTbPowerList = (List<TbPowerList>)x.Deserialize(r);
+            }
+            if (oTbPowerList == null || oTbPowerList.Count == 0)
+            {
+                DisplayAlert(AppResources.Warning, AppResources.NoData, AppResources.Confirm);
+                return;
             }
 
 
@@ -208,6 +214,7 @@ namespace ClockIn
             }
             else
             {
+                iState = 0;
                 if (result[2] != null)
                 {
                     // Order matters: this block sets iState to 1 and the pending block below

@@ -143,7 +143,7 @@ namespace ClockIn
             }
 
             object[] oPunchPara = new object[] { sAddr, sLatitude, sLongitude, iDuty };
-            object result = DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "DoAutoPunch_APP", oPunchPara, true, "hrmPunchOnLine");
+            object result = await Task.Run(() => DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "DoAutoPunch_APP", oPunchPara, true, "hrmPunchOnLine"));
             if (await PunchReply(result, sAddr, sLatitude, sLongitude, listView, iFetchCount, iStep))
                 await AddPhoto();
         }

@@ -228,7 +228,7 @@ namespace ClockIn
                 // location description.
                 object[] oPunchPara = new object[] { bssid.ToUpper(), ssidInfo, true, iDuty };
 
-                object result = DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "DoAutoPunchWIFI", oPunchPara, true, "hrmPunchOnLine");
+                object result = await Task.Run(() => DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "DoAutoPunchWIFI", oPunchPara, true, "hrmPunchOnLine"));
                 // Latitude and longitude are left blank because this punch is placed by WiFi.
                 // The address field carries the SSID and BSSID instead.
                 await PunchReply(result, ssidInfo, "", "", listView, iFetchCount, iStep);

@@ -8,8 +8,8 @@ using Xamarin.Forms;
 namespace ClockIn
 {
     /// <summary>
-    /// Sign-in screen; iViews picks the flow: 5 signs in automatically on appearing and skips the
-    /// location permission request, 0 clears a remembered password, 1 opens settings first.
+    /// Sign-in screen; iViews picks the flow: 5 signs in automatically on first appearing and skips
+    /// the location permission request, 0 clears a remembered password, 1 opens settings first.
     /// </summary>
     public class LoginPage : BasePage
     {
@@ -44,8 +44,12 @@ namespace ClockIn
             // Fields must be filled before an automatic login in mode 5 reads them.
             await GetEntryValue();
 
+            // Mode 5 signs in by itself on the first appearance only.
             if (iLoginViews == 5)
+            {
+                iLoginViews = 2;
                 await DoLogin();
+            }
         }
         public void BindContent()
         {

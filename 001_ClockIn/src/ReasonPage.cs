@@ -31,7 +31,7 @@ namespace ClockIn
             string sTbD1_Message = string.Empty;
             string sTbD1 = Reason.sTbD1;
             // When the XML conversion returns empty, oTbD1 keeps its earlier value; on the first
-            // appearance it is null and the loop throws.
+            // appearance it is null and there is nothing to read.
             sTbD1 = XmlForClass(sTbD1, "TbD1", true, "Table1");
             if (sTbD1 != string.Empty)
             {
@@ -40,7 +40,7 @@ namespace ClockIn
                 serializer = new XmlSerializer(typeof(List<TbD1>));
                 oTbD1 = (List<TbD1>)serializer.Deserialize(reader);
             }
-            foreach (TbD1 oRow in oTbD1)
+            foreach (TbD1 oRow in oTbD1 ?? new List<TbD1>())
             {
                 // If several rows have the key "WorkAtt", the last one wins; the value is not used
                 // further on this page.

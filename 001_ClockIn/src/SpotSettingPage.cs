@@ -49,6 +49,12 @@ namespace ClockIn
 					return DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "GetPlace", new object[] { }, false, "hrmPunchTime");
 				});
 				Acr.UserDialogs.UserDialogs.Instance.HideLoading();
+				// A failed call returns its error text instead of the array.
+				if (PageInfo is string)
+				{
+					await DisplayAlert(AppResources.Warning, (string)PageInfo, AppResources.Confirm);
+					return;
+				}
 
 				// Slot 0 of the GetPlace reply is the punch-in type; only types 3 and 5 carry a
 				// place list in slot 1.
@@ -133,7 +139,7 @@ namespace ClockIn
 					// with a "CI" prefix, [1] version text, [2] and [3] pass flags, [4] the
 					// message shown when [2] is false.
 					object[] args = { 1003 };
-					object AppVersionInfo = DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "CheckAppVersion", args, false, "EipAppInfo");
+					object AppVersionInfo = await Task.Run(() => DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "CheckAppVersion", args, false, "EipAppInfo"));
 
 					if (AppVersionInfo.GetType() != typeof(string))
 					{
@@ -156,10 +162,11 @@ namespace ClockIn
 									// The extra parameter read that can set iHaveHR runs only on
 									// an exact version match, not for the listed exception
 									// versions.
+									iHaveHR = 0;
 									if (iServerVer == iReSerVer)
 									{
 										object[] args1 = { "EipAppParam", 0, "*", "", "", "", false, 1 };
-										var XmlData = DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "GetXmlDataEx", args1, false, "EipAppInfo");
+										var XmlData = await Task.Run(() => DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "GetXmlDataEx", args1, false, "EipAppInfo"));
 										if (XmlData != null)
 										{
 											if (XmlData.ToString().Contains("<X_IsChangeAddr>true</X_IsChangeAddr>"))

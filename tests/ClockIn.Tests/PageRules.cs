@@ -1,4 +1,5 @@
-// The checks on saving an address change and on changing the password.
+// The checks on saving an address change, the address page with the server gone, and the checks
+// on changing the password.
 using System.Linq;
 using Xunit;
 
@@ -27,6 +28,19 @@ namespace ClockIn.Tests
                 }
                 Assert.Contains("*** " + message, p.WaitFor("*** "));
                 p.Do("tap OK").WaitFor("確定變更");
+            }
+        }
+
+        [Fact]
+        public void AddressChange_WithTheServerGone_ShowsTheErrorAndStops()
+        {
+            using (var s = Server.Start())
+            using (var p = Phone.SignIn(s))
+            {
+                s.Dispose();
+                Assert.Contains("*** " + " Error! ", p.Do("menu").Do("tap 地址變更").WaitFor("*** 警告"));
+                p.Do("tap 確定").WaitFor(x => !x.Contains("*** "), "the alert closed");
+                Assert.Empty(p.Errors);
             }
         }
 

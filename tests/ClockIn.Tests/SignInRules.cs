@@ -1,6 +1,7 @@
 // The rules and error paths the sign-in rests on: the client check, the server's refusals, the
-// version check against the server build, the permissions, the must-change accounts; and the menu
-// and About page by server build, address flag and culture.
+// version check against the server build, the permissions, the must-change accounts, the saved
+// sign-in's one automatic try; and the menu and About page by server build, address flag and
+// culture.
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -31,6 +32,28 @@ namespace ClockIn.Tests
                 Assert.Contains("*** " + message + "\n", alert);
                 Assert.Contains("button: 登入", alert);
                 if (then != null) p.Do("tap 確定").WaitFor(then);
+            }
+        }
+
+        [Fact]
+        public void SavedSignIn_MustChange_BackFromThePasswordPageTriesNoMore()
+        {
+            using (var s = Server.Start())
+            {
+                string home;
+                using (var p = new Phone())
+                {
+                    p.Fill(s.Url, "DEMO", "A002", "1234");
+                    home = p.Home;
+                }
+                using (var p = new Phone(home))
+                {
+                    p.WaitFor("密碼已到期，請變更密碼");
+                    p.Do("tap 確定").WaitFor("button: 儲存變更");
+                    p.Do("back").WaitFor("button: 登入");
+                    System.Threading.Thread.Sleep(3000);
+                    Assert.DoesNotContain("*** ", p.Do("show").WaitFor("button: 登入"));
+                }
             }
         }
 
