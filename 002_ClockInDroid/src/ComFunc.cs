@@ -33,27 +33,28 @@ namespace ClockIn.Droid
                     if (image != null)
                     {
                         // Built as (height, width), so imageSize.Width holds the bitmap height.
-                        // The swapped arguments to CreateScaledBitmap below put the bitmap's own
-                        // width back as the output width.
+                        // The ratio pairs each limit with the bitmap's own side, and the swapped
+                        // arguments to CreateScaledBitmap below put its width back as the output
+                        // width.
                         Size imageSize = new Size(image.GetBitmapInfo().Height, image.GetBitmapInfo().Width);
 
-                        double ratio = Math.Min(maxWidth / imageSize.Width, maxHeight / imageSize.Height);
+                        double ratio = Math.Min(maxWidth / imageSize.Height, maxHeight / imageSize.Width);
                         var directory = System.IO.Path.GetDirectoryName(targetFile);
 
                         if (!Directory.Exists(directory))
                         {
                             Directory.CreateDirectory(directory);
                         }
-                        // Images that need little or no shrinking are copied byte for byte.
-                        // File.Copy throws if targetFile already exists.
+                        // Images that need little or no shrinking are copied byte for byte,
+                        // over any earlier targetFile.
                         if (ratio > 0.9)
                         {
-                            File.Copy(sourceFile, targetFile);
+                            File.Copy(sourceFile, targetFile, true);
                         }
                         else
                         {
                             // Example: a 4000x3000 bitmap with max 1024x1024 gives ratio
-                            // min(1024/3000, 1024/4000) = 0.256, so the output is 1024 wide and
+                            // min(1024/4000, 1024/3000) = 0.256, so the output is 1024 wide and
                             // 768 tall.
                             int newWidth = (int)(ratio * imageSize.Width);
                             int newHeight = (int)(ratio * imageSize.Height);

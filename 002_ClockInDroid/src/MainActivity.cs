@@ -76,10 +76,10 @@ namespace ClockIn.Droid
 
             // If location was denied but Android still allows a rationale, coarse and fine
             // location are requested again. Only the first result and the fine location permission
-            // are checked.
+            // are checked; a cancelled request brings no result and asks nothing again.
             if (requestCode == RequestLocationId)
             {
-                if ((grantResults[0] != Android.Content.PM.Permission.Granted))
+                if (grantResults.Length > 0 && (grantResults[0] != Android.Content.PM.Permission.Granted))
                 {   //Permission Not GRANTED
                     // Should we show an explanation?
                     if (ActivityCompat.ShouldShowRequestPermissionRationale(this, permission))

@@ -1,6 +1,7 @@
 // The pure rules, in-process: BasePage.XmlForClass, BasePage.GetCheckStateSetting (a page on the
-// Forms stand-in's in-process platform), ComFunc.DoResizeImage, and GetWebServiceData.UploadFile2's
-// refused chunk and end of file against the web-service stand-in.
+// Forms stand-in's in-process platform), ComFunc.DoResizeImage, MainActivity's answer to a
+// cancelled permission request, and GetWebServiceData.UploadFile2's refused chunk and end of file
+// against the web-service stand-in.
 using System;
 using System.IO;
 using System.Linq;
@@ -27,20 +28,27 @@ namespace ClockIn.Tests
         }
 
         [Theory]
-        [InlineData(3000, 1000, "out.png", 1024, 341)]
-        [InlineData(1000, 1000, "out.jpg", 1000, 1000)]
-        public void DoResizeImage_FitsIn1024_OrCopiesWhenAlmostSmallEnough(int w, int h, string target, int ew, int eh)
+        [InlineData(3000, 1000, 1024, 1024, "out.png", 1024, 341)]
+        [InlineData(3000, 1000, 1024, 2048, "out.jpg", 1024, 341)]
+        [InlineData(1000, 1000, 1024, 1024, "out.jpg", 1000, 1000)]
+        public void DoResizeImage_FitsInTheLimits_OrCopiesWhenAlmostSmallEnough(int w, int h, int maxW, int maxH, string target, int ew, int eh)
         {
             var dir = Bin.TempDir();
             string src = Path.Combine(dir, "src.jpg"), dst = Path.Combine(dir, "sub", target);
             using (var bmp = new SD.Bitmap(w, h)) bmp.Save(src, SD.Imaging.ImageFormat.Jpeg);
-            new global::ClockIn.Droid.ComFunc().DoResizeImage(src, dst, 1024, 1024);
+            new global::ClockIn.Droid.ComFunc().DoResizeImage(src, dst, maxW, maxH);
             using (var img = SD.Image.FromFile(dst))
             {
                 Assert.Equal(new SD.Size(ew, eh), img.Size);
                 Assert.Equal(target.EndsWith("png") ? SD.Imaging.ImageFormat.Png : SD.Imaging.ImageFormat.Jpeg, img.RawFormat);
             }
             Assert.Equal(ew == w, File.ReadAllBytes(src).SequenceEqual(File.ReadAllBytes(dst)));
+        }
+
+        [Fact]
+        public void PermissionResult_ACancelledLocationRequest_BringsNoResultAndIsLeft()
+        {
+            new global::ClockIn.Droid.MainActivity().OnRequestPermissionsResult(0, new string[0], new Android.Content.PM.Permission[0]);
         }
 
         [Fact]
