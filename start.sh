@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 port=${CAP_PORT:-8080}
-dotnet build 002_ClockInDroid/ClockInDroid.csproj -nologo -v q
+dotnet build ClockIn.Droid/ClockInDroid.csproj -nologo -v q
 dotnet build stubs/CAPInteropService/CAPInteropService.csproj -nologo -v q
 answers() { (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; }
 if ! answers; then
@@ -14,4 +14,4 @@ if ! answers; then
   trap 'kill $server 2>/dev/null' EXIT
   for _ in $(seq 50); do answers && break; sleep 0.2; done
 fi
-mono stubs/Android/bin/Debug/net48/Android.exe 002_ClockInDroid/bin/Debug/net48/ClockInDroid.dll
+mono stubs/Android/bin/Debug/net48/Android.exe ClockIn.Droid/bin/Debug/net48/ClockInDroid.dll
