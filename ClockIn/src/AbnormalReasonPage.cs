@@ -209,7 +209,7 @@ namespace ClockIn
                     else
                     {
                         // Only the first line of a multi-line error is shown.
-                        string[] sErrorDetail = sMsg.Split(Convert.ToString(System.Environment.NewLine).ToCharArray());
+                        string[] sErrorDetail = sMsg.Split(System.Environment.NewLine.ToCharArray());
                         await DisplayAlert(AppResources.Warning, sErrorDetail[0], AppResources.Confirm);
                         LoginItem.IsPass = false;
                         ClockIn.CurrClockIn.ShowLoginPage();

@@ -24,8 +24,8 @@ namespace ClockIn
 
         wbsLoginItem oLogin = new wbsLoginItem();
         ObservableCollection<GroupedHrmChkAttRptItem> oGrouped = new ObservableCollection<GroupedHrmChkAttRptItem>();
-        int iFetchCount = new int();
-        int iStep = new int();
+        int iFetchCount;
+        int iStep;
         ListView listView;
         public AttendanceRecordPage()
         {
@@ -127,15 +127,14 @@ namespace ClockIn
             //Fetch DataBase
             string output = string.Empty;
 
-            int ic = new int();
-            wbsLoginItem oLogin = new wbsLoginItem();
-            oLogin = ChangeClass();
+            int ic;
+            wbsLoginItem oLogin = ChangeClass();
 
             string AdvFilter = string.Empty;
                                                
             object[] objParam2 = new object[]
                 {
-                    ("HrmChkAttRpt"),
+                    "HrmChkAttRpt",
                     1003,
                     false
                 };
@@ -231,10 +230,9 @@ namespace ClockIn
                                 OffDutyTime = OffDutyTime.Substring(0, 2) + ":" + OffDutyTime.Substring(2, 2) + ":" + OffDutyTime.Substring(4, 2);
                             } else { OffDutyTime = ""; }
 
-                            string[] ChkStateSet = new string[2];
                             // ChkState must be numeric text, and null converts to 0. The returned
                             // pair holds the shown text in [0] and a hex colour in [1].
-                            ChkStateSet = GetCheckStateSetting(Convert.ToInt32(oHrmChkAttRpt[ic].ChkState));
+                            string[] ChkStateSet = GetCheckStateSetting(Convert.ToInt32(oHrmChkAttRpt[ic].ChkState));
 
                             // A new group starts when the month changes. Because
                             // GroupedAttendanceItem survives between loads, a month split across

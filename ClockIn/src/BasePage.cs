@@ -442,7 +442,7 @@ namespace ClockIn
                                         XmlSerializer oReader = new XmlSerializer(typeof(List<GetPlace>));
                                         oGetPlace = (List<GetPlace>)oReader.Deserialize(stringReader);
 
-                                        Dictionary<int, string> dicGetPlaceInfo = dicSpot = new Dictionary<int, string>();
+                                        dicSpot = new Dictionary<int, string>();
                                         int index = 0;
                                         foreach (var item in oGetPlace)
                                         {
@@ -463,11 +463,11 @@ namespace ClockIn
                                             // coordinates, for example "(25.03,121.56)".
                                             if (oGetPlace[index].AddrName == string.Empty)
                                             {
-                                                dicGetPlaceInfo.Add(index, "(" + oGetPlace[index].Latitude + "," + oGetPlace[index].Longitude + ")");
+                                                dicSpot.Add(index, "(" + oGetPlace[index].Latitude + "," + oGetPlace[index].Longitude + ")");
                                             }
                                             else
                                             {
-                                                dicGetPlaceInfo.Add(index, oGetPlace[index].AddrName);
+                                                dicSpot.Add(index, oGetPlace[index].AddrName);
                                             }
                                             index++;
                                         }

@@ -172,7 +172,7 @@ namespace ClockIn
             // there is no OrgId and PersonId to query with.
             if (PowerList != string.Empty)
             {
-                System.IO.TextReader r = new System.IO.StringReader(@PowerList);
+                System.IO.TextReader r = new System.IO.StringReader(PowerList);
                 System.Xml.Serialization.XmlSerializer x = new System.Xml.Serialization.XmlSerializer(typeof(System.Collections.Generic.List<TbPowerList>));
                 oTbPowerList = (List<TbPowerList>)x.Deserialize(r);
             }
@@ -292,9 +292,6 @@ namespace ClockIn
                     iState = 2;
                     AddrClassSource c = JsonConvert.DeserializeObject<AddrClassSource>(result[3].ToString());
 
-                    string a = JsonConvert.SerializeObject(c);
-
-
                     TableSection table_1 = new TableSection { TextColor = Color.Black };
 
                     foreach (AddrClassRow re in c.rows.OrderByDescending(r => r.IsMainAddr).ToList())
@@ -311,9 +308,6 @@ namespace ClockIn
                         }
 
                        
-
-                        TextCell textCell = new TextCell { Text = AddrName, Detail = re.Addr };
-
 
                         Label lbl1 = new Label
                         {

@@ -18,7 +18,7 @@ namespace ClockIn
 
         public ClockInHist()
         {
-            oLogin = ChangeClass() as wbsLoginItem;
+            oLogin = ChangeClass();
             BackgroundColor = Color.White;
         }
 
@@ -404,7 +404,7 @@ namespace ClockIn
 
         public ClockInHistPic(string sAccessoryID, string sFileName, string sTitle)
         {
-            oLogin = ChangeClass() as wbsLoginItem;
+            oLogin = ChangeClass();
             Title = sTitle;
 
             // The path lookup and the download both run in the constructor, before the page is

@@ -110,13 +110,13 @@ namespace ClockIn
 
             StackLayout layout = new StackLayout
             {
-                Padding = new Thickness(20, Device.OnPlatform(10, default(int), default(int)), 20, 0),
+                Padding = new Thickness(20, Device.OnPlatform(10, 0, 0), 20, 0),
                 Children = { dataGrid }
             };
 
             StackLayout layoutBtn = new StackLayout
             {
-                Padding = new Thickness(20, Device.OnPlatform(10, default(int), default(int)), 20, 0),
+                Padding = new Thickness(20, Device.OnPlatform(10, 0, 0), 20, 0),
                 Children = { { btnSave } }
             };
 
@@ -244,12 +244,12 @@ namespace ClockIn
                         }
                         else
                         {
-                            if (System.Convert.ToString(arrReturnVer[0]) != "")
+                            if (Convert.ToString(arrReturnVer[0]) != "")
                             {
                                 // The "CI" prefix is removed before parsing, so "CI20191122"
                                 // becomes 20191122; any other non-digit text makes Convert.ToInt32
                                 // throw.
-                                iReSerVer = Convert.ToInt32(System.Convert.ToString(arrReturnVer[0]).Replace("CI", ""));
+                                iReSerVer = Convert.ToInt32(Convert.ToString(arrReturnVer[0]).Replace("CI", ""));
 
                                 // These listed server versions are accepted even when they differ
                                 // from iServerVer.
@@ -269,7 +269,7 @@ namespace ClockIn
                                         LoginItem.IsPass = false;       //一定要，否則登出時會自動登入失敗
                                     }
                                     await DependencyService.Get<FuncInterface>().WriteParaLogin(oLogin);
-                                    Parameter.Version = System.Convert.ToString(arrReturnVer[1]);
+                                    Parameter.Version = Convert.ToString(arrReturnVer[1]);
 
                                     await DisplayAlert(Resx.AppResources.PwdModify, Resx.AppResources.PwdModifySuccess, Resx.AppResources.Confirm);
                                     await ShowHomePage();
@@ -300,7 +300,7 @@ namespace ClockIn
                                     ClockIn.CurrClockIn.ShowLoginPage();
                                 }
                             }
-                            else if (System.Convert.ToString(arrReturnVer[1]) != "")//表示有回傳新版號
+                            else if (Convert.ToString(arrReturnVer[1]) != "")//表示有回傳新版號
                             {
                                 if (bReturn && oLogin.PassKeep)
                                 {
@@ -314,7 +314,7 @@ namespace ClockIn
                                 }
 
                                 await DependencyService.Get<FuncInterface>().WriteParaLogin(oLogin);
-                                Parameter.Version = System.Convert.ToString(arrReturnVer[1]);
+                                Parameter.Version = Convert.ToString(arrReturnVer[1]);
 
                                 await DisplayAlert(Resx.AppResources.PwdModify, Resx.AppResources.PwdModifySuccess, Resx.AppResources.Confirm);
                                 await ShowHomePage();

@@ -170,8 +170,7 @@ namespace ClockIn
 
 				// ChangeClass builds the object written to storage from LoginItem, which is why
 				// LoginItem is updated above first.
-				wbsLoginItem WriteLogin = new wbsLoginItem();
-				WriteLogin = ChangeClass();
+				wbsLoginItem WriteLogin = ChangeClass();
 				// Clears only the stored copy; the in-memory LoginItem keeps the typed password
 				// for this session.
 				if (!LoginItem.PassKeep)

@@ -287,7 +287,7 @@ namespace ClockIn
 					else
 					{
 						// Only the first line of an unknown error message is shown.
-						string[] array = msg.Split(Convert.ToString(Environment.NewLine).ToCharArray());
+						string[] array = msg.Split(Environment.NewLine.ToCharArray());
 						await DisplayAlert(AppResources.Warning, array[0], AppResources.Confirm);
 						LoginItem.IsPass = false;
 						ClockIn.CurrClockIn.ShowLoginPage();
