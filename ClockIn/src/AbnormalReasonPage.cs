@@ -178,10 +178,10 @@ namespace ClockIn
         {
             if (!bIsLogin)
             {
-                var opop = (object[])await Task.Run(() => Login(oLogin));
-                if (!Convert.ToBoolean(opop[0]))
+                var oResult = (object[])await Task.Run(() => Login(oLogin));
+                if (!Convert.ToBoolean(oResult[0]))
                 {
-                    string sMsg = Convert.ToString(opop[2]);
+                    string sMsg = Convert.ToString(oResult[2]);
                     // Server errors are matched on text. Password-change cases go to view 4, and
                     // connection or other errors go to the login page.
                     if (sMsg.Contains("PasswordRemindChangeException"))
@@ -218,25 +218,25 @@ namespace ClockIn
                 }
                 bIsLogin = true;
                 // 1003 is sent unchanged as the CheckAppVersion argument.
-                var iTest = new object[1] { 1003 };
-                var oRev2 = DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "CheckAppVersion", iTest, false, "EipAppInfo");
+                var args = new object[1] { 1003 };
+                var oVersion = DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "CheckAppVersion", args, false, "EipAppInfo");
                 // A string reply means an error message. Otherwise it is an array laid out as
                 // [version, system version, formal flag, latest flag, message].
-                if (oRev2.GetType() != typeof(string))
+                if (oVersion.GetType() != typeof(string))
                 {
                     // Strips the "CI" prefix before parsing. For example, "CI20191122" becomes
                     // 20191122. Any other non-numeric text throws.
-                    iReSerVer = Convert.ToInt32(Convert.ToString(((object[])oRev2)[0]).Replace("CI", ""));   //取得驗證版號
+                    iReSerVer = Convert.ToInt32(Convert.ToString(((object[])oVersion)[0]).Replace("CI", ""));   //取得驗證版號
                     // Besides an exact match, three fixed server version numbers are also
                     // accepted.
                     if (iServerVer == iReSerVer || iReSerVer == 20160810 || iReSerVer == 20190722 || iReSerVer == 20191122)
                     {
-                        Parameter.Version = (string)((object[])oRev2)[1];          //取得系統版本號
+                        Parameter.Version = (string)((object[])oVersion)[1];          //取得系統版本號
                         // Array slot 2 says whether the server is the formal EIP version. When it
                         // is not, slot 4 holds the message to show.
-                        if ((bool)((object[])oRev2)[2])                            //EIP正式版或非正式版
+                        if ((bool)((object[])oVersion)[2])                            //EIP正式版或非正式版
                         {
-                            if ((bool)((object[])oRev2)[3]) bIsLogin = true;       //驗證最新版路
+                            if ((bool)((object[])oVersion)[3]) bIsLogin = true;       //驗證最新版路
                             else
                             {
                                 await DisplayAlert(AppResources.Warning, AppResources.LoginError_1, AppResources.Confirm);
@@ -253,7 +253,7 @@ namespace ClockIn
                         }
                         else
                         {
-                            await DisplayAlert(AppResources.Warning, (string)((object[])oRev2)[4], AppResources.Confirm);
+                            await DisplayAlert(AppResources.Warning, (string)((object[])oVersion)[4], AppResources.Confirm);
                             bIsLogin = false;
                             if (oLogin.PassKeep)
                             {
@@ -293,11 +293,11 @@ namespace ClockIn
                 else
                 {
                     // Cuts any stack trace so that only the message text is shown.
-                    if (oRev2.ToString().IndexOf("Stack trace:", StringComparison.Ordinal) > 0)
+                    if (oVersion.ToString().IndexOf("Stack trace:", StringComparison.Ordinal) > 0)
                     {
-                        oRev2 = oRev2.ToString().Substring(0, oRev2.ToString().IndexOf("Stack trace:", StringComparison.Ordinal));
+                        oVersion = oVersion.ToString().Substring(0, oVersion.ToString().IndexOf("Stack trace:", StringComparison.Ordinal));
                     }
-                    await DisplayAlert(AppResources.Warning, (string)oRev2, AppResources.Confirm);
+                    await DisplayAlert(AppResources.Warning, (string)oVersion, AppResources.Confirm);
                     bIsLogin = false;
                     if (oLogin.PassKeep)
                     {

@@ -14,15 +14,13 @@ namespace ClockIn
         {
             
 
-            // The page title shows the app version reported by the DeviceInterFace service. The
-            // this. prefix is needed because a local named Title is declared below, and C# rejects
-            // a bare Title used before that declaration.
-            this.Title = "Version: " + DependencyService.Get<DeviceInterFace>().GetAppVersion();
+            // The page title shows the app version reported by the DeviceInterFace service.
+            Title = "Version: " + DependencyService.Get<DeviceInterFace>().GetAppVersion();
 
 
             // ImageSource.FromFile looks the name up in each platform project's bundled resources,
             // so the file has to be added there. Otherwise the image area stays empty.
-            Image Title = new Image
+            Image imgTitle = new Image
             {
                 HorizontalOptions = LayoutOptions.Start,
                 Source = ImageSource.FromFile("ChiTitle_CHT.png"),
@@ -133,7 +131,7 @@ namespace ClockIn
                 Padding=new Thickness(10,0, 10, 0),
                 Children =
                 {
-                    Title,
+                    imgTitle,
                     tv
                 }
             };

@@ -77,7 +77,7 @@ namespace ClockIn
             // Star widths of 2:2:1 split the width 40%/40%/20%, so 300 units of space give 120,
             // 120 and 60. Rows are not declared; Children.Add(view, column, row) creates rows 0
             // and 1.
-            Grid sl = new Grid
+            Grid grid = new Grid
             {
                 BackgroundColor = Color.White,
                 Padding = new Thickness(5, 5, 5, 5),
@@ -90,14 +90,14 @@ namespace ClockIn
             };
 
 
-            sl.Children.Add(DateLabel, 0, 0);
-            sl.Children.Add(OnDutyLabel, 1, 0);
-            sl.Children.Add(ChkStateTitle, 2, 0);
-            sl.Children.Add(ClassNameLabel, 0, 1);
-            sl.Children.Add(OffDutyLabel, 1, 1);
-            sl.Children.Add(ChkStateLabel, 2, 1);
+            grid.Children.Add(DateLabel, 0, 0);
+            grid.Children.Add(OnDutyLabel, 1, 0);
+            grid.Children.Add(ChkStateTitle, 2, 0);
+            grid.Children.Add(ClassNameLabel, 0, 1);
+            grid.Children.Add(OffDutyLabel, 1, 1);
+            grid.Children.Add(ChkStateLabel, 2, 1);
 
-            this.View = sl;
+            this.View = grid;
         }
 
         protected override void OnBindingContextChanged()

@@ -157,27 +157,27 @@ namespace ClockIn
                 {
                     TextReader reader = new StringReader(output);
                     var serializer = new System.Xml.Serialization.XmlSerializer(typeof(List<TbPowerList>));
-                    List<TbPowerList> jsonDesFTbPowerList = (List<TbPowerList>)serializer.Deserialize(reader);
+                    List<TbPowerList> oPowerList = (List<TbPowerList>)serializer.Deserialize(reader);
                     // Version "228" filters on A.CompanyId, while other versions filter on
                     // A.FOrgId. In the second case FOrgId is used as the value when CompanyId is
                     // empty.
                     if (Parameter.Version == "228")
                     {
-                        AdvFilter = " A.CompanyId = '" + EscapeSqlValue(jsonDesFTbPowerList[0].CompanyId) + "' and A.PersonId = '" + EscapeSqlValue(jsonDesFTbPowerList[0].PersonId) + "' ";
+                        AdvFilter = " A.CompanyId = '" + EscapeSqlValue(oPowerList[0].CompanyId) + "' and A.PersonId = '" + EscapeSqlValue(oPowerList[0].PersonId) + "' ";
                     }
                     else
                     {
-                        if (string.IsNullOrEmpty(jsonDesFTbPowerList[0].CompanyId))
+                        if (string.IsNullOrEmpty(oPowerList[0].CompanyId))
                         {
-                            jsonDesFTbPowerList[0].CompanyId = jsonDesFTbPowerList[0].FOrgId;
+                            oPowerList[0].CompanyId = oPowerList[0].FOrgId;
                         }
-                        AdvFilter = "A.FOrgId = '" + EscapeSqlValue(jsonDesFTbPowerList[0].CompanyId) + "' and A.PersonId = '" + EscapeSqlValue(jsonDesFTbPowerList[0].PersonId) + "' ";
+                        AdvFilter = "A.FOrgId = '" + EscapeSqlValue(oPowerList[0].CompanyId) + "' and A.PersonId = '" + EscapeSqlValue(oPowerList[0].PersonId) + "' ";
                     }
 
                     //非同权且有SQLStr条件限制的情况下，增加查询条件
-                    if (jsonDesFTbPowerList[0].CondString != string.Empty && jsonDesFTbPowerList[0].CondString != "")
+                    if (oPowerList[0].CondString != string.Empty && oPowerList[0].CondString != "")
                     {
-                        AdvFilter = AdvFilter + " and ( " + jsonDesFTbPowerList[0].CondString + ") ";
+                        AdvFilter = AdvFilter + " and ( " + oPowerList[0].CondString + ") ";
                     }
                 }
 
@@ -199,13 +199,13 @@ namespace ClockIn
                         var serializer = new System.Xml.Serialization.XmlSerializer(typeof(List<HrmChkAttRpt>));
                         oHrmChkAttRpt = (List<HrmChkAttRpt>)serializer.Deserialize(reader);
 
-                        int ii = oHrmChkAttRpt.Count;
+                        int iMaxCount = oHrmChkAttRpt.Count;
                         // Caps the loop at iFetchCount so that the extra row is never shown.
-                        if (oHrmChkAttRpt.Count > iFetchCount) ii = iFetchCount;
+                        if (oHrmChkAttRpt.Count > iFetchCount) iMaxCount = iFetchCount;
 
                         // Only rows added since the previous load are processed, because earlier
                         // rows are already in oGrouped.
-                        for (ic = iFetchCount - iStep; ic < ii; ic++)
+                        for (ic = iFetchCount - iStep; ic < iMaxCount; ic++)
                         {
                             string GroupedDate = oHrmChkAttRpt[ic].ChkDate;
                             // ChkDate is yyyyMMdd. The first six characters give the group key

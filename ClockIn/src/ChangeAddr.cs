@@ -51,7 +51,7 @@ namespace ClockIn
             // call on this page.
             oLogin = ChangeClass();
 
-            // Event handlers are attached once here; Dolayout only changes visibility and
+            // Event handlers are attached once here; DoLayout only changes visibility and
             // placement, so repeated reloads never add handlers twice.
             BindContent();
 
@@ -67,7 +67,7 @@ namespace ClockIn
             base.OnAppearing();
 
 
-            Dolayout();
+            DoLayout();
         }
 
         async void BindContent()
@@ -112,7 +112,7 @@ namespace ClockIn
                     }
 
                     // Reloads so the page drops the pending section once the bill is gone.
-                    Dolayout();
+                    DoLayout();
                 }
             };
         }
@@ -123,7 +123,7 @@ namespace ClockIn
         /// QueryData returns the saved addresses and any pending change. iState ends as 0 (nothing
         /// to show), 1 (saved addresses, may change) or 2 (a pending request exists, may cancel).
         /// </summary>
-        void Dolayout()
+        void DoLayout()
         {
             
             TableView tv1 = new TableView
@@ -385,19 +385,19 @@ namespace ClockIn
             }
 
 
-            Label lblImage = new Label
+            Label lblCommonlyUsedAddr = new Label
             {
                 Text = AppResources.CommonlyUsedAddr,
                 FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
             };
 
-            Label lblImage2 = new Label
+            Label lblChanging = new Label
             {
                 Text = AppResources.Changing,
                 FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
             };
 
-            Label lblImage3 = new Label
+            Label lblChangeInfo = new Label
             {
                 Text = AppResources.ChangeInfo,
                 FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
@@ -413,7 +413,7 @@ namespace ClockIn
 
             StackLayout layout = new StackLayout
             {
-                Children = { lblImage, stackColor1, tv1, stackButton },
+                Children = { lblCommonlyUsedAddr, stackColor1, tv1, stackButton },
                 Padding = new Thickness(10, 0, 10, 10)
             };
 
@@ -438,14 +438,14 @@ namespace ClockIn
 
 
                 };
-                gridChange.Children.Add(lblImage2, 0, 0);
+                gridChange.Children.Add(lblChanging, 0, 0);
                 gridChange.Children.Add(btnCancel, 1, 0);
 
                 // Pending layout: saved addresses above, a down arrow, then the "changing" header
                 // with Cancel, the requested addresses, and the red notice.
                 layout = new StackLayout
                 {
-                    Children = { lblImage, stackColor1, tv1, imgDown, gridChange, stackColor2, tv2, lblImage3 },
+                    Children = { lblCommonlyUsedAddr, stackColor1, tv1, imgDown, gridChange, stackColor2, tv2, lblChangeInfo },
                     Padding = new Thickness(10, 0, 10, 10)
                 };
             }

@@ -141,10 +141,10 @@ namespace ClockIn
                 if (!string.IsNullOrEmpty(BasePage.sClockDate))
                 {
                     string LastDate = BasePage.sClockDate;
-                    var nextClass = DateTime.Now;
+                    var now = DateTime.Now;
                     // The "yyyyMMdd" format must match the format stored in BasePage.sClockDate,
                     // or the comparison would always differ.
-                    string dateString = nextClass.Date.ToString("yyyyMMdd");
+                    string dateString = now.Date.ToString("yyyyMMdd");
                     if (LastDate != dateString)
                     {
                         MainPage = new HomePage();

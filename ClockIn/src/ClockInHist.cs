@@ -63,7 +63,7 @@ namespace ClockIn
                         // return ignores that second call.
                         if (listView.SelectedItem == null) return;
 
-                        HistListItem ScoreRecord = (HistListItem)e.SelectedItem;
+                        HistListItem histItem = (HistListItem)e.SelectedItem;
                         listView.SelectedItem = null;
 
                         // OpenFlag stops a second tap from pushing the photo page again while the
@@ -72,9 +72,9 @@ namespace ClockIn
                         {
                             OpenFlag = true;
 
-                            if (ScoreRecord.IsPhoto)
+                            if (histItem.IsPhoto)
                             {
-                                ClockInHistPic xClockInHistPic = new ClockInHistPic(ScoreRecord.AccessoryID, ScoreRecord.FileName, ScoreRecord.Date + " " + ScoreRecord.Time);
+                                ClockInHistPic xClockInHistPic = new ClockInHistPic(histItem.AccessoryID, histItem.FileName, histItem.Date + " " + histItem.Time);
                                 await Navigation.PushAsync(xClockInHistPic);
                             }
 
@@ -84,7 +84,7 @@ namespace ClockIn
 
                     listView.HasUnevenRows = true;
 
-                    Button btm = new Button()
+                    Button btnMore = new Button()
                     {
                         Text = AppResources.More,
                         BackgroundColor = Color.Transparent,
@@ -110,21 +110,21 @@ namespace ClockIn
                     };
                     // The button is shown only when the first fetch filled a whole page, which
                     // suggests more records may exist.
-                    if (ohrmClockRec.Count >= iFetchCount) { listView.Footer = btm; }
+                    if (ohrmClockRec.Count >= iFetchCount) { listView.Footer = btnMore; }
                     else { listView.Footer = null; }
 
                     Content = listView;
                 }
                 else
                 {
-                    Label QDays = new Label { Text = AppResources.NoData, TextColor = Color.Gray, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand, FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)) };
-                    Content = QDays;
+                    Label lblNoData = new Label { Text = AppResources.NoData, TextColor = Color.Gray, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand, FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)) };
+                    Content = lblNoData;
                 }
             }
             catch (Exception e)
             {
-                Label QDays = new Label { Text = AppResources.NoData, TextColor = Color.Gray, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand, FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)) };
-                Content = QDays;
+                Label lblNoData = new Label { Text = AppResources.NoData, TextColor = Color.Gray, HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand, FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)) };
+                Content = lblNoData;
 
                 await DisplayAlert(AppResources.Warning, e.Message, AppResources.Confirm);
             }
@@ -164,8 +164,8 @@ namespace ClockIn
                         // CheckLogin races a 30-second delay. On timeout the shared token is
                         // cancelled so the login call can stop, and the TimeoutException is
                         // handled below.
-                        Task Login = await Task.WhenAny(CheckLogin(ClockIn.cancellationTokenSource.Token), timeoutTask);
-                        if (Login == timeoutTask)
+                        Task loginTask = await Task.WhenAny(CheckLogin(ClockIn.cancellationTokenSource.Token), timeoutTask);
+                        if (loginTask == timeoutTask)
                         {
                             ClockIn.cancellationTokenSource.Cancel();
                             throw new TimeoutException();
@@ -173,7 +173,7 @@ namespace ClockIn
                         // Going by the checks below, obj[3] true skips re-login handling, obj[0]
                         // reports login success, and GetParam's first element reports whether
                         // parameters loaded.
-                        object[] obj = await (Task<object[]>)Login;
+                        object[] obj = await (Task<object[]>)loginTask;
                         if (Convert.ToBoolean(obj[3]) == false)
                         {
                             if (Convert.ToBoolean(obj[0]))
@@ -442,10 +442,10 @@ namespace ClockIn
             if (tbPowerListRecord != string.Empty)
             {
                 TextReader reader = new StringReader(tbPowerListRecord);
-                List<TbPowerList> TbPowerListRecord = (List<TbPowerList>)new XmlSerializer(typeof(List<TbPowerList>)).Deserialize(reader);
+                List<TbPowerList> oPowerList = (List<TbPowerList>)new XmlSerializer(typeof(List<TbPowerList>)).Deserialize(reader);
                 // Only the first row is used. A reply that deserializes to an empty list throws
                 // here.
-                sFilePath = TbPowerListRecord[0].FilePath;
+                sFilePath = oPowerList[0].FilePath;
             }
 
             return sFilePath;

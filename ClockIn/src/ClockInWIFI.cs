@@ -39,7 +39,7 @@ namespace ClockIn
         int iLimitType = 0;
         wbsLoginItem oLogin = new wbsLoginItem();
 
-        Position MainPostition;
+        Position MainPosition;
 
         private Label lblWifiStatus;
         List<TbD1> oTbD2;
@@ -95,7 +95,7 @@ namespace ClockIn
 
         }
         /// <summary>
-        /// listView is created in Dolayout during construction. OnAppearing depends on this,
+        /// listView is created in DoLayout during construction. OnAppearing depends on this,
         /// because it sets listView properties without a null check.
         /// </summary>
         public ClockInWIFI()
@@ -130,7 +130,7 @@ namespace ClockIn
                 }
                 
             };
-            Dolayout();
+            DoLayout();
         }
 
 
@@ -244,9 +244,9 @@ namespace ClockIn
         /// <summary>
         /// Builds the page with the WiFi status between the punch buttons and today's list.
         /// </summary>
-        private void Dolayout()
+        private void DoLayout()
         {
-            var wifititlelabel = new Image
+            var wifiTitleImage = new Image
             {
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
@@ -272,7 +272,7 @@ namespace ClockIn
                 BackgroundColor = Color.FromHex("F5F5F5"),
                 Padding = 0,
                 Children = {
-                    { wifititlelabel, 0, 0 },
+                    { wifiTitleImage, 0, 0 },
                     { lblWifiStatus, 0, 0}
                 }
             };

@@ -45,13 +45,13 @@ namespace ClockIn
             }
 
             // Replaced by one of the three branches below, so the list is never left empty.
-            var menuItemss = new MenuItem[] { };
+            var menuItems = new MenuItem[] { };
 
             // Servers whose iReSerVer is below 20191122 get neither Wi-Fi clock-in nor address
             // change.
             if (20191122 > iReSerVer)
             {
-                menuItemss = new[]
+                menuItems = new[]
                 {
                 new MenuItem { MenuTitle = Resx.AppResources.ClockInPage, MenuIcon = "tab1.png", MenuPage= () =>  new TabPage("ClockInPage"),MenuTag="ClockInPage" },
                 new MenuItem { MenuTitle = Resx.AppResources.ClockInHist, MenuIcon = "tab2.png", MenuPage= () =>  new TabPage("ClockInHist"),MenuTag="ClockInHist" },
@@ -64,7 +64,7 @@ namespace ClockIn
             else if (iHaveHR == 0)
             {
                 // With iHaveHR at zero the Wi-Fi item appears but ChangeAddr stays hidden.
-                menuItemss = new[]
+                menuItems = new[]
                 {
                 new MenuItem { MenuTitle = Resx.AppResources.ClockInPage, MenuIcon = "tab1.png", MenuPage= () =>  new TabPage("ClockInPage"),MenuTag="ClockInPage" },
                 new MenuItem { MenuTitle = Resx.AppResources.ClockInWIFI, MenuIcon = "tab1.png", MenuPage= () =>  new TabPage("ClockInWIFI"),MenuTag="ClockInWIFI" },
@@ -77,7 +77,7 @@ namespace ClockIn
             }
             else
             {
-                menuItemss = new[]
+                menuItems = new[]
                 {
                 new MenuItem { MenuTitle = Resx.AppResources.ClockInPage, MenuIcon = "tab1.png", MenuPage= () =>  new TabPage("ClockInPage"),MenuTag="ClockInPage" },
                 new MenuItem { MenuTitle = Resx.AppResources.ClockInWIFI, MenuIcon = "tab1.png", MenuPage= () =>  new TabPage("ClockInWIFI"),MenuTag="ClockInWIFI" },
@@ -90,12 +90,12 @@ namespace ClockIn
                 };
             }
 
-            var x = new DataTemplate(typeof(MenuItemCell));
+            var itemTemplate = new DataTemplate(typeof(MenuItemCell));
 
             var listView = new ListView
             {
-                ItemsSource = menuItemss,
-                ItemTemplate = x,
+                ItemsSource = menuItems,
+                ItemTemplate = itemTemplate,
                 BackgroundColor = Color.White,
                 HasUnevenRows = true
             }
@@ -151,12 +151,12 @@ namespace ClockIn
                 listView.SelectedItem = null;
             };
 
-            var Imgg = new Image();
-            Imgg.Source = "TitleMenu.png";
+            var imgTitle = new Image();
+            imgTitle.Source = "TitleMenu.png";
             var MenuLayout = new StackLayout
             {
                 Children = {
-                Imgg,
+                imgTitle,
                 listView
             }
             };

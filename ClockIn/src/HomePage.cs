@@ -10,19 +10,19 @@ namespace ClockIn
     {
         public HomePage()
         {
-            var HPage = new HomeMenuPage();
-            HPage.OnMenuSelect = menuItem =>
+            var menuPage = new HomeMenuPage();
+            menuPage.OnMenuSelect = menuItem =>
             {
                 Detail = new NavigationPage(menuItem) { BarBackgroundColor = Color.FromHex("007B8B") };
                 // Closes the menu drawer once a page is shown.
                 IsPresented = false;
             };
-            HPage.OnMenuSelectNoTab = menuItem =>
+            menuPage.OnMenuSelectNoTab = menuItem =>
             {
                 Detail = new NavigationPage(menuItem) { BarBackgroundColor = Color.FromHex("007B8B") };
                 IsPresented = false;
             };
-            Master = HPage;
+            Master = menuPage;
 
             // Reopens on the tab the menu stored before rebuilding this page, else defaults to
             // ClockInPage.

@@ -212,11 +212,11 @@ namespace ClockIn
                 {
                     // objArr layout: 0 login passed, 1 server reached, 2 result or error text, 3
                     // skip.
-                    bool Flag = Convert.ToBoolean(objArr[0]);
+                    bool bLoginFlag = Convert.ToBoolean(objArr[0]);
                     bool ConnectionFlag = Convert.ToBoolean(objArr[1]);
                     string strResult = Convert.ToString(objArr[2]);
 
-                    if (Flag)
+                    if (bLoginFlag)
                     {
                         oLogin.IsPass = true;
                         LoginItem.IsPass = true;

@@ -147,25 +147,25 @@ namespace ClockIn
             // handler is wired on every appearance.
             btnConfirm.Clicked += async (sender, e) =>
             {
-                int iPickerr = ReasonPicker.SelectedIndex;
+                int iPicker = ReasonPicker.SelectedIndex;
                 // The values are sent in the order address, TbD1 XML, reason key, latitude,
                 // longitude.
-                object[] oKeyData = new object[] { Reason.sAddr, Reason.sTbD1, oTbD2[iPickerr].sKey, Reason.sLatitude, Reason.sLongitude };
+                object[] oKeyData = new object[] { Reason.sAddr, Reason.sTbD1, oTbD2[iPicker].sKey, Reason.sLatitude, Reason.sLongitude };
                 object oReturn_Key = DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "DoAutoPunchRec_APP", oKeyData, true, "hrmPunchOnLine");
 
                 // Only a three-element reply is treated as a recorded punch; any other reply skips
                 // the alert but still returns to the root page.
                 if (((Object[])oReturn_Key).Length == 3)
                 {
-                    object sRecTime = ((Object[])oReturn_Key)[1];
-                    object sRecHour = ((Object[])oReturn_Key)[2];
+                    object sRecDate = ((Object[])oReturn_Key)[1];
+                    object sRecTime = ((Object[])oReturn_Key)[2];
 
                     // Element 1 is read as yyyyMMdd, so 20240105 becomes "2024-01-05"; a string
                     // shorter than 8 characters throws.
-                    string sRec = sRecTime.ToString().Substring(0, 4) + "-" + sRecTime.ToString().Substring(4, 2) + "-" + sRecTime.ToString().Substring(6, 2);
-                    // The hour is left-padded to 6 digits, so 93005 becomes "093005" and shows as
+                    string sRec = sRecDate.ToString().Substring(0, 4) + "-" + sRecDate.ToString().Substring(4, 2) + "-" + sRecDate.ToString().Substring(6, 2);
+                    // The time is left-padded to 6 digits, so 93005 becomes "093005" and shows as
                     // 09:30:05.
-                    sRec = sRec + "  " + sRecHour.ToString().PadLeft(6, '0').Substring(0, 2) + ":" + sRecHour.ToString().PadLeft(6, '0').Substring(2, 2) + ":" + sRecHour.ToString().PadLeft(6, '0').Substring(4, 2);
+                    sRec = sRec + "  " + sRecTime.ToString().PadLeft(6, '0').Substring(0, 2) + ":" + sRecTime.ToString().PadLeft(6, '0').Substring(2, 2) + ":" + sRecTime.ToString().PadLeft(6, '0').Substring(4, 2);
 
                     await DisplayAlert(Resx.AppResources.ClockInSuccess, sRec, "OK");
                 }

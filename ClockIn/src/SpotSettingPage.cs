@@ -44,21 +44,21 @@ namespace ClockIn
 			if (bIsLogin)
 			{
 				Acr.UserDialogs.UserDialogs.Instance.ShowLoading("Loading", Acr.UserDialogs.MaskType.Black);
-				var PageInfo = await Task.Run(() =>
+				var PlaceInfo = await Task.Run(() =>
 				{
 					return DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "GetPlace", new object[] { }, false, "hrmPunchTime");
 				});
 				Acr.UserDialogs.UserDialogs.Instance.HideLoading();
 				// A failed call returns its error text instead of the array.
-				if (PageInfo is string)
+				if (PlaceInfo is string)
 				{
-					await DisplayAlert(AppResources.Warning, (string)PageInfo, AppResources.Confirm);
+					await DisplayAlert(AppResources.Warning, (string)PlaceInfo, AppResources.Confirm);
 					return;
 				}
 
 				// Slot 0 of the GetPlace reply is the punch-in type; only types 3 and 5 carry a
 				// place list in slot 1.
-				switch ((int)((object[])PageInfo)[0])
+				switch ((int)((object[])PlaceInfo)[0])
 				{
 					//not 出勤
 					case 0:
@@ -68,7 +68,7 @@ namespace ClockIn
 					//能換，v1.0用
 					case 1: //不能換(lock)
 					case 4:
-						iClockInType = (int)((object[])PageInfo)[0];
+						iClockInType = (int)((object[])PlaceInfo)[0];
 						await Navigation.PushModalAsync(new HomePage());
 						break;
 					//不用換(nolock)
@@ -80,9 +80,9 @@ namespace ClockIn
 					case 3:
 					//不能換，v1.1用
 					case 5:
-						iClockInType = (int)((object[])PageInfo)[0];
+						iClockInType = (int)((object[])PlaceInfo)[0];
 
-						var stringReader = new System.IO.StringReader(BasePage.XmlForClass((string)((object[])PageInfo)[1], "GetPlace", true, "GetPlace"));
+						var stringReader = new System.IO.StringReader(BasePage.XmlForClass((string)((object[])PlaceInfo)[1], "GetPlace", true, "GetPlace"));
 						var serializer = new XmlSerializer(typeof(List<GetPlace>));
 						oGetPlace = (List<GetPlace>)serializer.Deserialize(stringReader);
 

@@ -9,7 +9,7 @@ namespace ClockIn
 		public TabPage(string sTag)
 		{
 			// Servers reporting this version or later get the Wi-Fi tab.
-			Int32 theNewVen = 20191122;
+			int iWIFIVer = 20191122;
 
 			Title = AppResources.ClockInPage;
 			Children.Add(new ClockInPage()
@@ -17,7 +17,7 @@ namespace ClockIn
 				Icon = "GPS.png",
 				Title = AppResources.ClockInPage
 			});
-			if (theNewVen <= BasePage.iReSerVer)
+			if (iWIFIVer <= BasePage.iReSerVer)
 			{
 				Children.Add(new ClockInWIFI()
 				{
@@ -43,7 +43,7 @@ namespace ClockIn
 					CurrentPage = Children[1];
 					break;
 				case "ClockInHist":
-					if (theNewVen <= BasePage.iReSerVer)
+					if (iWIFIVer <= BasePage.iReSerVer)
 					{
 						CurrentPage = Children[2];
 					}

@@ -211,10 +211,10 @@ namespace ClockIn.Views
         {
             int tmpValue = 0;
             object[] obj_Params = new object[] { "X_hrmTwhrGroupParam", 0, "*", "", "", "", false, 1 };
-            var aa = DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "GetXmlDataEx", obj_Params, false, "EipAppInfo");
-            if (aa != null)
+            var oGroupParam = DependencyService.Get<FuncInterface>().GetXmlData2(oLogin, "GetXmlDataEx", obj_Params, false, "EipAppInfo");
+            if (oGroupParam != null)
             {
-                string queryResult = aa.ToString();
+                string queryResult = oGroupParam.ToString();
                 if (queryResult != string.Empty)
                 {
                     XmlDocument doc = new XmlDocument();
