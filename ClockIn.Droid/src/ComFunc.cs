@@ -2,8 +2,6 @@ using System;
 using System.IO;
 
 using Xamarin.Forms;
-//CALib
-using ComFuncInterFace = ClockIn.ComFuncInterFace;
 
 using Android.Graphics;
 

@@ -1,8 +1,6 @@
 using Android.Content.PM;
 
 using Xamarin.Forms;
-//CALib
-using DeviceInterFace = ClockIn.DeviceInterFace;
 
 using Android.App;
 
@@ -18,9 +16,8 @@ namespace ClockIn.Droid
         /// Returns the manifest versionName. Forms.Init must have run so that Forms.Context is set.
         /// </summary>
         public string GetAppVersion() {
-            Android.Content.Context Context = Forms.Context;
-            PackageInfo info;
-            info = Context.PackageManager.GetPackageInfo(Context.PackageName, 0);
+            Android.Content.Context context = Forms.Context;
+            PackageInfo info = context.PackageManager.GetPackageInfo(context.PackageName, 0);
             return info.VersionName;
         }
     }

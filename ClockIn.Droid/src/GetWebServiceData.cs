@@ -6,9 +6,6 @@ using System.Text;
 using System.IO;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-//CALib
-using wbsLoginItem = ClockIn.wbsLoginItem;
-using FuncInterface = ClockIn.FuncInterface;
 
 [assembly: Xamarin.Forms.Dependency(typeof(ClockIn.Droid.GetWebServiceData))]
 
@@ -265,9 +262,8 @@ namespace ClockIn.Droid
 
         public string DatabaseFilePath(string sFileName)
         {
-            string dbName = sFileName; //設定檔檔名
             // On Android, Personal maps to the app's private files directory.
-            string path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), dbName);
+            string path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), sFileName);
             return path;
         }
 
@@ -331,8 +327,7 @@ namespace ClockIn.Droid
                         owbsLoginItem.Lang = "zh-CHT";
                         break;
                 }
-                int iReadCount = 0;
-                iReadCount = fs.Read(buffer, 0, iChunkSize);
+                int iReadCount = fs.Read(buffer, 0, iChunkSize);
                 // A short read at the end of the file is trimmed, so the hex string carries only
                 // the bytes read.
                 if (iReadCount != buffer.Length)

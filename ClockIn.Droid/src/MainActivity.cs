@@ -84,7 +84,7 @@ namespace ClockIn.Droid
                     // Should we show an explanation?
                     if (ActivityCompat.ShouldShowRequestPermissionRationale(this, permission))
                     {
-                        ActivityCompat.RequestPermissions(this, (PermissionsLocation), RequestLocationId);
+                        ActivityCompat.RequestPermissions(this, PermissionsLocation, RequestLocationId);
                     }
                 }
             }
