@@ -1,4 +1,4 @@
-// Jobs 7-10 of DESIGN.md: the history, the attendance record, the address change, the password change.
+// One test a job: the history, the attendance record, the address change, the password change.
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -19,7 +19,7 @@ namespace ClockIn.Tests
         static int Count(string screen, string text) => screen.Split('\n').Count(l => l.Contains(text));
 
         [Fact]
-        public void J07_History_GroupedByDate_MoreLoadsTheRest()
+        public void History_GroupedByDate_MoreLoadsTheRest()
         {
             using (var s = Server.Start("09:00:00", Punches(6, d => "083000"), "accessories=[]"))
             using (var p = Phone.SignIn(s))
@@ -35,7 +35,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J08_AttendanceRecord_MonthsStateAndMore()
+        public void AttendanceRecord_MonthsStateAndMore()
         {
             using (var s = Server.Start("09:00:00", Punches(25, d => d == 3 ? "090500" : "082000"), "accessories=[]"))
             using (var p = Phone.SignIn(s))
@@ -52,7 +52,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J09_AddressChange_AddMarkMainSave_ThenCancelThePendingBill()
+        public void AddressChange_AddMarkMainSave_ThenCancelThePendingBill()
         {
             using (var s = Server.Start())
             using (var p = Phone.SignIn(s))
@@ -75,7 +75,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J10_PasswordChange_ForcedAtSignInAndFromTheMenu_SignsInAgainWithTheNewOne()
+        public void PasswordChange_ForcedAtSignInAndFromTheMenu_SignsInAgainWithTheNewOne()
         {
             using (var s = Server.Start())
             {

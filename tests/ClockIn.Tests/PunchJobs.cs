@@ -1,4 +1,4 @@
-// Jobs 4-6, 13 and 14 of DESIGN.md: GPS and WiFi clock-in, the photo on a punch, SpotSettingPage
+// One test a job: GPS and WiFi clock-in, the photo on a punch, SpotSettingPage
 // pushed by a caller, the platform services.
 using System;
 using System.IO;
@@ -17,7 +17,7 @@ namespace ClockIn.Tests
         public static string Today(string time) => DateTime.Now.ToString("yyyy-MM-dd") + "  " + time;
 
         [Fact]
-        public void J04_GpsClockIn_OnDuty_ThenOffDutyHeldForAReason()
+        public void GpsClockIn_OnDuty_ThenOffDutyHeldForAReason()
         {
             using (var s = Server.Start())
             using (var p = Phone.SignIn(s, "A001", Taipei))
@@ -38,7 +38,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J05_PhotoOnAPunch_ResizedUploadedAttachedAndShownInTheHistory()
+        public void PhotoOnAPunch_ResizedUploadedAttachedAndShownInTheHistory()
         {
             var picture = Path.Combine(Bin.TempDir(), "camera.jpg");
             var rnd = new Random(7);
@@ -74,7 +74,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J06_WifiClockIn_OnTheListedNetwork()
+        public void WifiClockIn_OnTheListedNetwork()
         {
             using (var s = Server.Start())
             using (var p = Phone.SignIn(s, "A001", "DEVICE_WIFI=ClockIn-Office,00:1A:2B:3C:4D:5E"))
@@ -87,7 +87,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J13_SpotSettingPage_PushedByACaller_SignsInAgainAndOpensHomeAtTheSavedPlace()
+        public void SpotSettingPage_PushedByACaller_SignsInAgainAndOpensHomeAtTheSavedPlace()
         {
             using (var s = Server.Start())
             using (var p = new Phone(null, "ClockIn.Tests.dll"))
@@ -101,7 +101,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J14_PlatformServices_AppVersionWifiAndServerLog()
+        public void PlatformServices_AppVersionWifiAndServerLog()
         {
             using (var s = Server.Start("09:00:00", "power={\"hrmPunchOnLine\":\"Use,AddNew,Browse\",\"hrmPunchTime\":\"Use,Browse\",\"X_hrmAddrSet\":\"Use\"}"))
             using (var p = new Phone(null, "ClockInDroid.dll", "DEVICE_WIFI=ClockIn-Office,00:1a:2b:3c:4d:6f"))

@@ -1,4 +1,4 @@
-// Jobs 1-3 and 11-12 of DESIGN.md: start, settings, sign in, menu, sleep and resume.
+// One test a job: start, settings, sign in, menu, sleep and resume.
 using Xunit;
 
 namespace ClockIn.Tests
@@ -6,7 +6,7 @@ namespace ClockIn.Tests
     public class SignInJobs
     {
         [Fact]
-        public void J01_Start_WithoutSavedSignInOpensSettings_WithSavedOneSignsInByItself()
+        public void Start_WithoutSavedSignInOpensSettings_WithSavedOneSignsInByItself()
         {
             using (var s = Server.Start())
             {
@@ -24,7 +24,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J02_Settings_SaveWithoutKeepingThePassword_CancelKeepsTheSaved()
+        public void Settings_SaveWithoutKeepingThePassword_CancelKeepsTheSaved()
         {
             using (var s = Server.Start())
             using (var p = new Phone())
@@ -46,7 +46,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J03_SignIn_OpensTheHomePageWithItsTabs()
+        public void SignIn_OpensTheHomePageWithItsTabs()
         {
             using (var s = Server.Start())
             using (var p = Phone.SignIn(s))
@@ -59,7 +59,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J11_Menu_ItemsAboutPageAndLogout()
+        public void Menu_ItemsAboutPageAndLogout()
         {
             using (var s = Server.Start())
             using (var p = Phone.SignIn(s))
@@ -77,7 +77,7 @@ namespace ClockIn.Tests
         }
 
         [Fact]
-        public void J12_SleepAndResume_TheAppGoesOnWhereItWas()
+        public void SleepAndResume_TheAppGoesOnWhereItWas()
         {
             using (var s = Server.Start())
             using (var p = Phone.SignIn(s))
